@@ -1,16 +1,11 @@
 using System;
-using Xamarin.Forms;
-using XLabs.Platform.Services.Geolocation;
-using XLabs.Platform.Device;
-using XLabs.Ioc;
-using XLabs.Forms.Mvvm;
+using CommunityToolkit.Mvvm.ComponentModel;
 using System.Threading;
 using System.Threading.Tasks;
-using Plugin.Settings;
 
 namespace MyStop
 {
-    public class GeolocatorViewModel : ViewModel
+    public class GeolocatorViewModel : ObservableObject
     {
         /// <summary>
         /// Captured when the view model is built, so it must be constructed on the UI thread; the
@@ -18,8 +13,7 @@ namespace MyStop
         /// </summary>
         readonly TaskScheduler scheduler = TaskScheduler.FromCurrentSynchronizationContext();    
 
-        private IGeolocator geolocator;
-        private IDevice device;
+        private IGeolocation geolocator;
         CancellationTokenSource cancelSource;
 
         string positionStatus = string.Empty;
@@ -31,6 +25,16 @@ namespace MyStop
         private Command getPositionCommand;
         bool hasPosition;
         bool isClientSelected;
+        bool isBusy;
+
+        public bool IsBusy
+        {
+            get { return isBusy; }
+            set
+            {
+                SetProperty(ref isBusy, value, "IsBusy");
+            }
+        }
 
         public bool HasPosition
         {
@@ -84,16 +88,11 @@ namespace MyStop
                 // Created once and cached. The can-execute check touches Geolocator, which
                 // resolves the service and hooks its events on first use.
                 return getPositionCommand ??
-                       (getPositionCommand = new Command(async () => await GetPosition(), () => Geolocator != null));
+                       (getPositionCommand = new Command(async () => await GetCurrentLocation(), () => Geolocator != null));
             }
         }
 
-        private IDevice LabsDevice
-        {
-            get { return device ?? (device = Resolver.Resolve<IDevice>()); }
-        }
-
-        private IGeolocator Geolocator
+        private IGeolocation Geolocator
         {
             get
             {
@@ -101,9 +100,9 @@ namespace MyStop
                 // global instance is never subscribed twice by this view model.
                 if (geolocator == null)
                 {
-                    geolocator = DependencyService.Get<IGeolocator>(DependencyFetchTarget.GlobalInstance);
-                    geolocator.PositionError += OnListeningError;
-                    geolocator.PositionChanged += OnPositionChanged;
+                    geolocator = Geolocation.Default;
+                    geolocator.ListeningFailed += OnListeningError;
+                    geolocator.LocationChanged += OnPositionChanged;
                 }
 
                 return geolocator;
@@ -123,11 +122,16 @@ namespace MyStop
             set { latitude = value; }
         }
 
+        public async Task RequestPermissions()
+        {
+            await Permissions.RequestAsync<Permissions.LocationWhenInUse>();
+        }
+
         /// <summary>
-        /// Requests one fix with a 5000 ms timeout. If geolocation is disabled it returns at once
-        /// and IsBusy stays true.
+        /// Requests one fix with a 5000 ms timeout. A failed or missing fix leaves the position
+        /// empty and sets PositionStatus.
         /// </summary>
-        public async Task GetPosition()
+        public async Task GetCurrentLocation()
         {
             // A new source on every call; the token is passed to the request but nothing here
             // cancels it.
@@ -137,73 +141,65 @@ namespace MyStop
             // new fix is pending.
             PositionStatus = PositionLatitude = PositionLongitude = string.Empty;
 
-            base.IsBusy = true;
+            IsBusy = true;
 
-            if (Geolocator.IsGeolocationEnabled)
-            {
-                var listen = Geolocator.IsListening;
-
-                // The continuation runs on the captured scheduler so the bound properties change
-                // on the UI thread.
-                await Geolocator.GetPositionAsync(5000, cancelSource.Token, true)
-                    .ContinueWith(t =>
+            // The continuation runs on the captured scheduler so the bound properties change
+            // on the UI thread.
+            await Geolocator.GetLocationAsync(new GeolocationRequest(GeolocationAccuracy.Best, TimeSpan.FromMilliseconds(5000)), cancelSource.Token)
+                .ContinueWith(t =>
+                              {
+                                  IsBusy = false;
+                                  if (t.IsFaulted)
                                   {
-                                      IsBusy = false;
-                                      if (t.IsFaulted)
+                                      PositionStatus = t.Exception.InnerException?.Message;
+                                  }
+                                  else if (t.IsCanceled || t.Result == null)
+                                  {
+                                      PositionStatus = "Canceled";
+                                  }
+                                  else
+                                  {
+                                      PositionStatus = "Success";
+                                      // "N4" gives four decimals with group separators, e.g.
+                                      // 12.345678 becomes "12.3457". This is culture
+                                      // formatted, and the same string is what gets stored in
+                                      // settings.
+                                      PositionLatitude = t.Result.Latitude.ToString("N4");
+                                      PositionLongitude = t.Result.Longitude.ToString("N4");
+                                      // The raw doubles are kept alongside the text, at full
+                                      // precision.
+                                      latitude = t.Result.Latitude;
+                                      longitude = t.Result.Longitude;
+                                      HasPosition = true;
+                                      // Non-empty text replaces the stored last-known value;
+                                      // empty text falls back to the stored value instead.
+                                      if(!string.IsNullOrEmpty(PositionLatitude))
                                       {
-                                          // Assumes the fault wraps a GeolocationException; any
-                                          // other exception type would throw an invalid cast
-                                          // inside the continuation.
-                                          PositionStatus = ((GeolocationException)t.Exception.InnerException).Error.ToString();
-                                      }
-                                      else if (t.IsCanceled)
-                                      {
-                                          PositionStatus = "Canceled";
+                                        AppSettings.LastKnownLatitude = PositionLatitude;
                                       }
                                       else
                                       {
-                                          PositionStatus = "Success";
-                                          // "N4" gives four decimals with group separators, e.g.
-                                          // 12.345678 becomes "12.3457". This is culture
-                                          // formatted, and the same string is what gets stored in
-                                          // settings.
-                                          PositionLatitude = t.Result.Latitude.ToString("N4");
-                                          PositionLongitude = t.Result.Longitude.ToString("N4");
-                                          // The raw doubles are kept alongside the text, at full
-                                          // precision.
-                                          latitude = t.Result.Latitude;
-                                          longitude = t.Result.Longitude;
-                                          HasPosition = true;
-                                          // Non-empty text replaces the stored last-known value;
-                                          // empty text falls back to the stored value instead.
-                                          if(!string.IsNullOrEmpty(PositionLatitude))
-                                          {
-                                            AppSettings.LastKnownLatitude = PositionLatitude;
-                                          }
-                                          else
-                                          {
-                                            PositionLatitude = AppSettings.LastKnownLatitude;
-                                          }
-
-                                          if(!string.IsNullOrEmpty(PositionLongitude))
-                                          {
-                                            AppSettings.LastKnownLongitude = PositionLongitude;
-                                          }
-                                          else
-                                          {
-                                            PositionLongitude = AppSettings.LastKnownLongitude;
-                                          }
+                                        PositionLatitude = AppSettings.LastKnownLatitude;
                                       }
-                                  },
-                                  scheduler);
-            }
+
+                                      if(!string.IsNullOrEmpty(PositionLongitude))
+                                      {
+                                        AppSettings.LastKnownLongitude = PositionLongitude;
+                                      }
+                                      else
+                                      {
+                                        PositionLongitude = AppSettings.LastKnownLongitude;
+                                      }
+                                  }
+                              },
+                              scheduler);
         }
 
-        void OnListeningError(object sender, PositionErrorEventArgs e)
+        void OnListeningError(object sender, GeolocationListeningFailedEventArgs e)
         {
         }
 
-        void OnPositionChanged(object sender, PositionEventArgs e)
+        void OnPositionChanged(object sender, GeolocationLocationChangedEventArgs e)
         {
         }
     }

@@ -1,6 +1,7 @@
 using CommunityToolkit.Maui;
 using Microsoft.Maui.Controls.Maps;
 using MyStop.Helpers;
+using MyStop.Interfaces;
 using Sentry;
 using Sentry.Maui;
 
@@ -54,6 +55,10 @@ namespace MyStop
                     // tab icons.
                     fonts.AddFont("materialdesignicons-webfont.ttf", "MaterialDesignIcons");
                 });
+
+            builder.Services.AddSingleton<IDataHelper, DataHelper>();
+            builder.Services.AddSingleton<IAlertService, AlertService>();
+            builder.Services.AddSingleton<IMapHelper, MapHelper>();
 
             return builder.Build();
         }

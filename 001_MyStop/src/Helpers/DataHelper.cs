@@ -1,4 +1,3 @@
-using CommunityToolkit.Maui.Alerts;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Storage;
 using MyStop.Models;
@@ -11,6 +10,7 @@ using MyStop.Interfaces;
 using MyStop.Resources.dic;
 using MyStop.Services;
 using Sentry;
+using Preferences = Microsoft.Maui.Storage.Preferences;
 
 namespace MyStop.Helpers
 {

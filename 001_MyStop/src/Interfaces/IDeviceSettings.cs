@@ -11,7 +11,7 @@ namespace MyStop.Interfaces
     {
         ValueTask<bool> IsDarkModeAsync();
         ValueTask<bool> IsTabletAsync();
-        Task<DeviceRegistration> GetDefaultDeviceRegistrationAsync();
+        Task<RegistrationInfo> GetDefaultDeviceRegistrationAsync();
         ValueTask<bool> ArePushNotficationsAllowed();
         ValueTask<bool> ConfirmLogoutAsync();
         string GetVersion(bool shortenVersion);

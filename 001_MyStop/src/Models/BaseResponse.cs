@@ -1,5 +1,5 @@
 using System.Net;
-namespace MyStop.models {
+namespace MyStop.Models {
     /// <summary>
     /// Common result shape; Error marks a failed call even when the HTTP status was a success.
     /// </summary>

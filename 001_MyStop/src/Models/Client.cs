@@ -3,15 +3,15 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
 
-using Xamarin.Forms;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Messaging;
 
-using XLabs.Forms.Mvvm;
+using MyStop.Helpers;
+using MyStop.Interfaces;
+using MyStop.Services;
+using Sentry;
 
-using MyStop.WebServices;
-using Microsoft.AppCenter.Analytics;
-using Microsoft.AppCenter.Crashes;
-
-namespace MyStop.models {
+namespace MyStop.Models {
     public class Client {
         public int RecordID { get; set; }
         public string Account { get; set; }
@@ -47,7 +47,7 @@ namespace MyStop.models {
 
     }
 
-    public class ClientViewModel : ViewModel
+    public class ClientViewModel : ObservableObject
     {
         public ObservableCollection<Client> Clients;
         private Command getClosestCommand;
@@ -63,7 +63,7 @@ namespace MyStop.models {
             {
                 return getClosestCommand != null ? getClosestCommand 
                     : getClosestCommand = new Command(
-                    async () => await GetClosestClients(), () => App.current.geolocatorViewModel.HasPosition = true);
+                    async () => await GetClosestClients(), () => App.CurrentApp.geolocatorViewModel.HasPosition = true);
             }
         }
 
@@ -76,7 +76,7 @@ namespace MyStop.models {
             {
                 return getAllCommand != null ? getAllCommand
                     : getAllCommand = new Command(
-                    async () => await GetAllClients(), () => App.current.geolocatorViewModel.HasPosition = true);
+                    async () => await GetAllClients(), () => App.CurrentApp.geolocatorViewModel.HasPosition = true);
             }
         }
 
@@ -86,7 +86,7 @@ namespace MyStop.models {
         private async Task GetClosestClients()
         {
 
-            IHud _hud = DependencyService.Get<IHud>(DependencyFetchTarget.GlobalInstance);
+            IHud _hud = ServiceHelper.GetService<IHud>();
             if (_hud != null) {
                 _hud.Show("Getting closest school districts...");
             }
@@ -96,9 +96,9 @@ namespace MyStop.models {
             List<Client> sortedList = new List<Client>();
             // The position is requested only when none is held; a task that has already faulted or
             // been cancelled is not awaited.
-            if (!App.current.geolocatorViewModel.HasPosition)
+            if (!App.CurrentApp.geolocatorViewModel.HasPosition)
             {
-                var task = App.current.geolocatorViewModel.GetPosition();
+                var task = App.CurrentApp.geolocatorViewModel.GetCurrentLocation();
                 if (!task.IsFaulted && !task.IsCanceled) {
                     await task;
                 }
@@ -107,22 +107,22 @@ namespace MyStop.models {
             try
             {
                 // if no percision then just go with the last known latitude
-                if (string.IsNullOrEmpty(App.current.geolocatorViewModel.PositionLatitude))
+                if (string.IsNullOrEmpty(App.CurrentApp.geolocatorViewModel.PositionLatitude))
                 {
                     lat = AppSettings.LastKnownLatitude;
                 }
                 else
                 {
-                    lat = App.current.geolocatorViewModel.PositionLatitude;
+                    lat = App.CurrentApp.geolocatorViewModel.PositionLatitude;
                 }
 
-                if (string.IsNullOrEmpty(App.current.geolocatorViewModel.PositionLongitude))
+                if (string.IsNullOrEmpty(App.CurrentApp.geolocatorViewModel.PositionLongitude))
                 {
                     lng = AppSettings.LastKnownLongitude;
                 }
                 else
                 {
-                    lng = App.current.geolocatorViewModel.PositionLongitude;
+                    lng = App.CurrentApp.geolocatorViewModel.PositionLongitude;
                 }
 
                 // Without both coordinates the request is skipped; the finally block still
@@ -147,7 +147,7 @@ namespace MyStop.models {
                 var response = await MyStopHttpClient.Azure.PostJsonAsync(closest, request);
                 if (response.IsSuccessStatusCode)
                 {
-                    var data = MyStopHttpClient.Azure.GetClientData<ClientsResponse>(response);
+                    var data = await MyStopHttpClient.Azure.GetClientData<ClientsResponse>(response);
                     // The list is replaced only on a successful, error-free reply, so a failed
                     // call keeps the earlier districts.
                     if (!data.Error && App.Clients != null)
@@ -168,7 +168,7 @@ namespace MyStop.models {
             }
             catch (Exception ex)
             {
-                Crashes.TrackError(ex);
+                SentrySdk.CaptureException(ex);
             }
             finally
             {
@@ -178,7 +178,7 @@ namespace MyStop.models {
 
                 // Sent on every path, including early return and exceptions, so listeners always
                 // get notified when the lookup ends.
-                MessagingCenter.Send(this, "DoneGettingDistricts");
+                WeakReferenceMessenger.Default.Send(new MessagingHelper.DoneGettingDistricts(""));
             }
         }
 
@@ -189,7 +189,7 @@ namespace MyStop.models {
         private async Task GetAllClients()
         {
             List<Client> sortedList = new List<Client>();
-            IHud _hud = DependencyService.Get<IHud>(DependencyFetchTarget.GlobalInstance);
+            IHud _hud = ServiceHelper.GetService<IHud>();
             if (_hud != null) {
                 _hud.Show("Getting list of school districts...");
             }
@@ -202,7 +202,7 @@ namespace MyStop.models {
                 var response = await MyStopHttpClient.Azure.GetAsync(all);
                 if (response.IsSuccessStatusCode)
                 {
-                    var data = MyStopHttpClient.Azure.GetClientData<ClientsResponse>(response);
+                    var data = await MyStopHttpClient.Azure.GetClientData<ClientsResponse>(response);
                     if (!data.Error && App.Clients != null)
                     {
                         App.Clients.Clear();
@@ -221,7 +221,7 @@ namespace MyStop.models {
             }
             catch (Exception ex)
             {
-                Crashes.TrackError(ex);
+                SentrySdk.CaptureException(ex);
             }
             finally
             {
@@ -229,7 +229,7 @@ namespace MyStop.models {
                     _hud.Dismiss();
                 }
 
-                MessagingCenter.Send(this, "DoneGettingDistricts");
+                WeakReferenceMessenger.Default.Send(new MessagingHelper.DoneGettingDistricts(""));
             }
         }
     }

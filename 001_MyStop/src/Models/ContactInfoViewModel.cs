@@ -1,8 +1,8 @@
-using XLabs.Forms.Mvvm;
+using CommunityToolkit.Mvvm.ComponentModel;
 
-namespace MyStop.models
+namespace MyStop.Models
 {
-    public class ContactInfoViewModel : ViewModel
+    public class ContactInfoViewModel : ObservableObject
     {
         private string _phoneNumber;
         private string _email;

@@ -1,4 +1,4 @@
-namespace MyStop.models
+namespace MyStop.Models
 {
     /// <summary>
     /// Posted to the closest-district endpoint, which sends Distance 100000.

@@ -1,4 +1,4 @@
-namespace MyStop.models {
+namespace MyStop.Models {
     public class LoginRequest {
 		public LoginRequest()
 		{

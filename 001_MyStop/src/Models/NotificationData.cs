@@ -1,4 +1,4 @@
-namespace MyStop.models {
+namespace MyStop.Models {
     public class NotificationData {
         /// <summary>
         /// The codes match NotificationTypeCode; 2 is not defined.

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace MyStop.models {
+namespace MyStop.Models {
     public class ParentRecord : BaseResponse {
 		/// <summary>
 		/// The lists start empty so a reply without them never leaves them null.

@@ -1,6 +1,4 @@
-using Xamarin.Forms.Maps;
-
-namespace MyStop.views
+namespace MyStop.Views
 {
     /// <summary>
     /// Plain data holder for a map pin; nothing here keeps Position in step with Latitude and
@@ -12,7 +10,7 @@ namespace MyStop.views
         public string Address { get; set; }
         public string PinIcon { get; set; }
 
-        public Position Position { get; set; }
+        public Location Position { get; set; }
         public double Latitude { get; set; }
         public double Longitude { get; set; }
 

@@ -53,7 +53,7 @@ public partial class LoginPage : ContentPage
     {
         base.OnAppearing();
 
-        BusyIndicator.Show(BusyIndicator.LoadingMessage, shouldShowBackgroundView: false);
+        BusyIndicator.Show(BusyIndicator.LoadingMessage, blockHUD: false);
 
         // reset for check verion again
         AppSettings.ServiceVersion = string.Empty;
@@ -134,7 +134,7 @@ public partial class LoginPage : ContentPage
 
     private async Task RequestForLoginAsync()
     {
-        BusyIndicator.Show(BusyIndicator.LoggingInMessage, shouldShowBackgroundView: false);
+        BusyIndicator.Show(BusyIndicator.LoggingInMessage, blockHUD: false);
 
         try
         {

@@ -1848,7 +1848,7 @@ public partial class MapPage : ContentPage
 
         double latitude = _lastBusData.Latitude;
         double longitude = _lastBusData.Longitude;
-        double heading = _lastBusData.Heading;
+        double heading = _lastBusData.HeadingDegrees;
 
         string newTimeNow = _lastBusData.CurrentServerTime;
         DateTime timenow3;
@@ -2191,7 +2191,7 @@ public partial class MapPage : ContentPage
         double proximitySegment = _proximityRouteSegment;
         double latitude = useBusData.Latitude;
         double longitude = useBusData.Longitude;
-        double heading = useBusData.Heading;
+        double heading = useBusData.HeadingDegrees;
 
         string newTimeNow = _lastBusData.CurrentServerTime;
         DateTime timenow3;
@@ -2293,7 +2293,7 @@ public partial class MapPage : ContentPage
         {
             latitude = _recentBusData[0].Latitude;
             longitude = _recentBusData[0].Longitude;
-            heading = _recentBusData[0].Heading;
+            heading = _recentBusData[0].HeadingDegrees;
 
             for (int i = 0; i < _routeData.MapLines.Count; i++)
             {

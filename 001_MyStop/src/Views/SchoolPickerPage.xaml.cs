@@ -208,7 +208,7 @@ public partial class SchoolPickerPage : ContentPage, IRecipient<CheckLocationMes
 		try
 		{
 			string endpoint = $"ClientList/getall";
-			BusyIndicator.Show("", blockGui: false);
+			BusyIndicator.Show("", blockHUD: false);
 			var response = await MyStopHttpClient.Azure.GetAsync(endpoint);
 			BusyIndicator.Hide();
 
@@ -251,7 +251,7 @@ public partial class SchoolPickerPage : ContentPage, IRecipient<CheckLocationMes
 				{
 					MyStopHttpClient newAccountClient = new MyStopHttpClient(client.ServiceUrl);
 
-					BusyIndicator.Show("", blockGui: false);
+					BusyIndicator.Show("", blockHUD: false);
 					HttpResponseMessage versionResult = await newAccountClient.GetAsync($"api/admin/version");
 					BusyIndicator.Hide();
 					// The body is read before the status is checked, so an error page that is not

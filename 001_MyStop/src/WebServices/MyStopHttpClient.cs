@@ -1,5 +1,5 @@
-using Microsoft.AppCenter.Crashes;
-using MyStop.models;
+using MyStop.Models;
+using Sentry;
 using Newtonsoft.Json;
 using System;
 using System.Net.Http;
@@ -8,7 +8,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace MyStop.WebServices
+namespace MyStop.Services
 {
     public class MyStopHttpClient : HttpClient
     {
@@ -44,9 +44,9 @@ namespace MyStop.WebServices
             get 
             {
 				// Uses the same rule as Current, keyed on the app's Azure base URL.
-				if (azure != null && azure.BaseAddress.ToString() == App.current.AzureBaseUrl)
+				if (azure != null && azure.BaseAddress.ToString() == App.CurrentApp.AzureBaseUrl)
                     return azure;
-				return azure = new MyStopHttpClient(App.current.AzureBaseUrl);
+				return azure = new MyStopHttpClient(App.CurrentApp.AzureBaseUrl);
             }
         }
         string sessionId;
@@ -103,7 +103,7 @@ namespace MyStop.WebServices
         /// returns null. Parse failures are reported to crash tracking and come back as an error
         /// object with the exception message.
         /// </summary>
-        public T GetClientData<T>(HttpResponseMessage response) where T : BaseResponse, new()
+        public async Task<T> GetClientData<T>(HttpResponseMessage response) where T : BaseResponse, new()
         {
             T data = null;
             string content = "";
@@ -113,7 +113,7 @@ namespace MyStop.WebServices
                 data.Error = true;
             }
             else
-                content = response.Content.ReadAsStringAsync().Result;
+                content = await response.Content.ReadAsStringAsync();
 
             try
             {
@@ -126,7 +126,7 @@ namespace MyStop.WebServices
             }
             catch (Exception e)
             {
-                Crashes.TrackError(e);
+                SentrySdk.CaptureException(e);
                 data = new T();
                 data.Error = true;
                 data.ErrorMessage = e.Message;
