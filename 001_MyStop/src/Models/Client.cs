@@ -54,8 +54,7 @@ namespace MyStop.Models {
         private Command getAllCommand;
 
         /// <summary>
-        /// Created once and cached. Its can-execute delegate assigns HasPosition = true and returns
-        /// true, so the command is always enabled.
+        /// Created once and cached. It can execute once the phone's position is known.
         /// </summary>
         public Command GetClosestCommand
         {
@@ -63,12 +62,13 @@ namespace MyStop.Models {
             {
                 return getClosestCommand != null ? getClosestCommand 
                     : getClosestCommand = new Command(
-                    async () => await GetClosestClients(), () => App.CurrentApp.geolocatorViewModel.HasPosition = true);
+                    async () => await GetClosestClients(), () => App.CurrentApp.geolocatorViewModel.HasPosition == true);
             }
         }
 
         /// <summary>
-        /// Cached the same way as GetClosestCommand and likewise always enabled.
+        /// Cached the same way as GetClosestCommand. Its can-execute delegate assigns HasPosition =
+        /// true and returns true, so the command is always enabled.
         /// </summary>
         public Command GetAllCommand
         {
