@@ -15,7 +15,7 @@ using MyStop.Interfaces;
 
 namespace MyStop.Device;
 
-public record PhoneSettings(string DirectoryUrl, string DataFolder, Location Position, string StreetsFile);
+public record PhoneSettings(string DirectoryUrl, string DataFolder, Location Position, string StreetsFile, bool Offline = false);
 
 public sealed partial class Phone : IPlatformApplication
 {
@@ -68,6 +68,7 @@ public sealed partial class Phone : IPlatformApplication
 
         Essentials.Install(typeof(Microsoft.Maui.Storage.Preferences), "SetDefault", new PhonePreferences(new JsonStore(Path.Combine(settings.DataFolder, "preferences.json"))));
         Essentials.Install(typeof(Microsoft.Maui.Storage.SecureStorage), "SetDefault", new PhoneSecureStorage(new JsonStore(Path.Combine(settings.DataFolder, "securestorage.json"))));
+        connectivity.Set(settings.Offline ? NetworkAccess.None : NetworkAccess.Internet);
         Essentials.Install(typeof(Connectivity), "SetCurrent", connectivity);
         Essentials.Install(typeof(Geolocation), "SetDefault", new PhoneGeolocation(settings.Position));
         Essentials.Install(typeof(Geocoding), "SetCurrent", new PhoneGeocoding(ReadStreets(settings.StreetsFile)));

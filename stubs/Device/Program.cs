@@ -3,6 +3,7 @@
 //   MYSTOP_DEVICE_DATA    the folder that keeps this phone's preferences and secure storage
 //   MYSTOP_LOCATION       the phone's position, "latitude,longitude"
 //   MYSTOP_STREETS        the street file for reverse geocoding (streets.json beside the program)
+//   MYSTOP_OFFLINE        1 to start with no network
 using System.Globalization;
 using Microsoft.Maui.Devices.Sensors;
 using MyStop.Device;
@@ -14,7 +15,8 @@ var settings = new PhoneSettings(
     Setting("MYSTOP_DIRECTORY_URL", "http://127.0.0.1:5080/api/"),
     Setting("MYSTOP_DEVICE_DATA", Path.Combine(Path.GetTempPath(), "mystop-device")),
     new Location(double.Parse(position[0], CultureInfo.InvariantCulture), double.Parse(position[1], CultureInfo.InvariantCulture)),
-    Setting("MYSTOP_STREETS", Path.Combine(AppContext.BaseDirectory, "streets.json")));
+    Setting("MYSTOP_STREETS", Path.Combine(AppContext.BaseDirectory, "streets.json")),
+    Setting("MYSTOP_OFFLINE", "0") == "1");
 
 var phone = Phone.Start(settings);
 await phone.RunCommands(Console.In);

@@ -1,0 +1,86 @@
+using System.Diagnostics;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.Extensions.DependencyInjection;
+using MyStopService;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MyStop.Tests;
+
+/// <summary>The service stand-in, started in this test run on a free loopback port.</summary>
+public sealed class Service : IAsyncDisposable
+{
+    readonly WebApplication app;
+
+    public Service(params string[] args)
+    {
+        app = ServiceHost.Create(["--urls", "http://127.0.0.1:0", .. args], Path.Combine(AppContext.BaseDirectory, "data.json"));
+        app.StartAsync().GetAwaiter().GetResult();
+        Url = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+    }
+
+    public string Url { get; }
+
+    public Store Store => app.Services.GetRequiredService<Store>();
+
+    public async ValueTask DisposeAsync() => await app.DisposeAsync();
+}
+
+/// <summary>A phone: the app on the phone stand-in, with its own device folder.</summary>
+public sealed class Phone(Service service, string? location = null)
+{
+    /// <summary>The phone stand-in as its own build left it, beside this test build.</summary>
+    static readonly string DeviceProgram = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..",
+        "stubs", "Device", "bin", new DirectoryInfo(Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory)).Parent!.Name, "net10.0", "MyStop.Device.dll"));
+
+    public string Folder { get; } = Directory.CreateTempSubdirectory("mystop-phone").FullName;
+
+    /// <summary>Starts the app, types the commands and returns all the phone printed.</summary>
+    public Screen Run(params string[] commands)
+    {
+        var start = new ProcessStartInfo("dotnet", [DeviceProgram])
+        {
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        start.Environment["MYSTOP_DIRECTORY_URL"] = service.Url + "/api/";
+        start.Environment["MYSTOP_DEVICE_DATA"] = Folder;
+        if (location != null)
+        {
+            start.Environment["MYSTOP_LOCATION"] = location;
+        }
+        using var process = Process.Start(start)!;
+        var output = process.StandardOutput.ReadToEndAsync();
+        var errors = process.StandardError.ReadToEndAsync();
+        foreach (var command in commands.Append("quit"))
+        {
+            process.StandardInput.WriteLine(command);
+        }
+        process.StandardInput.Close();
+        if (!process.WaitForExit(TimeSpan.FromMinutes(3)))
+        {
+            process.Kill(true);
+        }
+        return new Screen(output.Result + errors.Result);
+    }
+}
+
+/// <summary>What the phone printed, with each command's part.</summary>
+public sealed class Screen(string text)
+{
+    public string Text { get; } = text;
+
+    /// <summary>What the phone printed after this command, up to the next one.</summary>
+    public string After(string command)
+    {
+        var start = Text.IndexOf("> " + command + "\n", StringComparison.Ordinal);
+        Assert.True(start >= 0, "no command " + command + " in:\n" + Text);
+        var end = Text.IndexOf("\n> ", start + 2, StringComparison.Ordinal);
+        return end < 0 ? Text[start..] : Text[start..end];
+    }
+
+    public override string ToString() => Text;
+}
