@@ -1,5 +1,6 @@
 // Part of the phone stand-in: the commands a script types, one per line. Elements are named by
 // their x:Name or their text.
+using DiagnosticListener = System.Diagnostics.DiagnosticListener;
 using System.Reflection;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
@@ -195,22 +196,59 @@ public sealed partial class Phone
         throw new InvalidOperationException("no row " + rest);
     }
 
-    /// <summary>Waits until the main thread has had nothing to do for a moment.</summary>
+    /// <summary>
+    /// Waits until the main thread has had nothing to do, and the app no request out, for a
+    /// moment longer than the app's own short pauses.
+    /// </summary>
     async Task Settle()
     {
         var quietSince = DateTime.UtcNow;
-        var deadline = DateTime.UtcNow.AddSeconds(30);
+        var deadline = DateTime.UtcNow.AddSeconds(60);
         while (DateTime.UtcNow < deadline)
         {
             await Task.Delay(50);
-            if (loop.IsBusy)
+            if (loop.IsBusy || Requests.InFlight > 0)
             {
                 quietSince = DateTime.UtcNow;
             }
-            else if (DateTime.UtcNow - quietSince > TimeSpan.FromMilliseconds(500))
+            else if (DateTime.UtcNow - quietSince > TimeSpan.FromMilliseconds(700))
             {
                 return;
             }
         }
+    }
+
+    /// <summary>Counts the app's HTTP requests under way, from the runtime's own HTTP events.</summary>
+    sealed class Requests : IObserver<DiagnosticListener>, IObserver<KeyValuePair<string, object?>>
+    {
+        static int inFlight;
+
+        public static int InFlight => Volatile.Read(ref inFlight);
+
+        public static void Watch() => DiagnosticListener.AllListeners.Subscribe(new Requests());
+
+        public void OnNext(DiagnosticListener listener)
+        {
+            if (listener.Name == "HttpHandlerDiagnosticListener")
+            {
+                listener.Subscribe(this, name => name.StartsWith("System.Net.Http.HttpRequestOut", StringComparison.Ordinal));
+            }
+        }
+
+        public void OnNext(KeyValuePair<string, object?> e)
+        {
+            if (e.Key.EndsWith(".Start", StringComparison.Ordinal))
+            {
+                Interlocked.Increment(ref inFlight);
+            }
+            else if (e.Key.EndsWith(".Stop", StringComparison.Ordinal))
+            {
+                Interlocked.Decrement(ref inFlight);
+            }
+        }
+
+        public void OnCompleted() { }
+
+        public void OnError(Exception error) { }
     }
 }

@@ -53,6 +53,7 @@ public sealed partial class Phone : IPlatformApplication
     public static Phone Start(PhoneSettings settings)
     {
         Directory.CreateDirectory(settings.DataFolder);
+        Requests.Watch();
         var phone = new Phone(settings);
         phone.loop.Idle += phone.PrintIfChanged;
         phone.InstallPlatform();

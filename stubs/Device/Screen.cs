@@ -7,6 +7,7 @@ using System.Text.RegularExpressions;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Maps;
+using Microsoft.Maui.Handlers;
 
 namespace MyStop.Device;
 
@@ -58,6 +59,24 @@ public sealed partial class Phone
         {
             content.GetOrCreateContent();
         }
+        foreach (var page in new[] { Window.Page, TopPage })
+        {
+            if (page is { Handler: null })
+            {
+                page.Handler = new PhonePageHandler(Window.Handler!.MauiContext!);
+            }
+        }
+    }
+
+    /// <summary>A shown page's platform side; pages can show alerts once they have one.</summary>
+    sealed class PhonePageHandler : ViewHandler<IView, object>
+    {
+        public PhonePageHandler(IMauiContext context) : base(new PropertyMapper<IView, PhonePageHandler>())
+        {
+            SetMauiContext(context);
+        }
+
+        protected override object CreatePlatformView() => new();
     }
 
     public string DescribeScreen(Page? page = null)

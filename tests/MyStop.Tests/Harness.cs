@@ -73,11 +73,18 @@ public sealed class Screen(string text)
 {
     public string Text { get; } = text;
 
-    /// <summary>What the phone printed after this command, up to the next one.</summary>
-    public string After(string command)
+    /// <summary>What the phone printed before the first command.</summary>
+    public string AtStart => Text[..Math.Max(0, Text.IndexOf("\n> ", StringComparison.Ordinal))];
+
+    /// <summary>What the phone printed after this command (its nth use), up to the next command.</summary>
+    public string After(string command, int occurrence = 1)
     {
-        var start = Text.IndexOf("> " + command + "\n", StringComparison.Ordinal);
-        Assert.True(start >= 0, "no command " + command + " in:\n" + Text);
+        var start = -1;
+        for (var i = 0; i < occurrence; i++)
+        {
+            start = Text.IndexOf("> " + command + "\n", start + 1, StringComparison.Ordinal);
+            Assert.True(start >= 0, "no command " + command + " in:\n" + Text);
+        }
         var end = Text.IndexOf("\n> ", start + 2, StringComparison.Ordinal);
         return end < 0 ? Text[start..] : Text[start..end];
     }
