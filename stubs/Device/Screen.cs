@@ -125,7 +125,7 @@ public sealed partial class Phone
         switch (view)
         {
             case Label label:
-                var labelText = Regex.Replace(label.Text ?? string.Join("", label.FormattedText?.Spans.Select(s => s.Text) ?? []), "<br */?>|\n", " / ").Trim(' ', '/');
+                var labelText = Shown(label.Text ?? string.Join("", label.FormattedText?.Spans.Select(s => s.Text) ?? []));
                 if (labelText.Length > 0)
                 {
                     text.AppendLine($"{indent}label{name}: {labelText}");
@@ -216,6 +216,11 @@ public sealed partial class Phone
         }
     }
 
+    /// <summary>Text as the screen shows it: line breaks as " / ", icon font glyphs by their code.</summary>
+    static string Shown(string text) =>
+        Regex.Replace(Regex.Replace(text, "<br */?>|\n", " / ").Trim(' ', '/'), @"\p{Cs}{2}|\p{Co}",
+            m => $"<icon {char.ConvertToUtf32(m.Value, 0):X}>");
+
     public static string RowText(DataTemplate? template, object item)
     {
         if (template?.CreateContent() is not BindableObject content)
@@ -233,7 +238,7 @@ public sealed partial class Phone
     {
         if (view is Label { Text: { Length: > 0 } text })
         {
-            labels.Add(Regex.Replace(text, "<br */?>|\n", " / ").Trim(' ', '/'));
+            labels.Add(Shown(text));
         }
         if (view is IVisualTreeElement tree)
         {

@@ -100,8 +100,6 @@ public class District
     public string City { get; set; } = "";
     public string Serial { get; set; } = "";
     public string Path { get; set; } = "";
-    /// <summary>Addresses the district's service used to have; calls there find nothing.</summary>
-    public List<string> OldPaths { get; set; } = [];
     public double Latitude { get; set; }
     public double Longitude { get; set; }
     public bool Internal { get; set; }

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
@@ -38,7 +39,12 @@ public sealed class Phone(Service service, string? location = null)
     public string Folder { get; } = Directory.CreateTempSubdirectory("mystop-phone").FullName;
 
     /// <summary>Starts the app, types the commands and returns all the phone printed.</summary>
-    public Screen Run(params string[] commands)
+    public Screen Run(params string[] commands) => Run(commands.Cast<object>());
+
+    /// <summary>
+    /// As Run, where a step may also be an action, done once every command before it has finished.
+    /// </summary>
+    public Screen Run(IEnumerable<object> steps)
     {
         var start = new ProcessStartInfo("dotnet", [DeviceProgram])
         {
@@ -52,19 +58,36 @@ public sealed class Phone(Service service, string? location = null)
         {
             start.Environment["MYSTOP_LOCATION"] = location;
         }
-        using var process = Process.Start(start)!;
-        var output = process.StandardOutput.ReadToEndAsync();
-        var errors = process.StandardError.ReadToEndAsync();
-        foreach (var command in commands.Append("quit"))
+        var output = new System.Text.StringBuilder();
+        using var process = new Process { StartInfo = start };
+        process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+        process.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+        process.Start();
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        var shows = 0;
+        foreach (var step in steps.Append("quit"))
         {
-            process.StandardInput.WriteLine(command);
+            if (step is Action action)
+            {
+                // "show" starts only once the commands before it are done.
+                process.StandardInput.WriteLine("show");
+                shows++;
+                SpinWait.SpinUntil(() => { lock (output) return Regex.Count(output.ToString(), "^> show$", RegexOptions.Multiline) >= shows || process.HasExited; }, TimeSpan.FromMinutes(2));
+                action();
+            }
+            else
+            {
+                process.StandardInput.WriteLine(step);
+            }
         }
         process.StandardInput.Close();
         if (!process.WaitForExit(TimeSpan.FromMinutes(3)))
         {
             process.Kill(true);
         }
-        return new Screen(output.Result + errors.Result);
+        process.WaitForExit();
+        lock (output) return new Screen(output.ToString().Replace("\r\n", "\n"));
     }
 }
 
