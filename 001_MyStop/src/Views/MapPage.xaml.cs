@@ -1818,11 +1818,12 @@ public partial class MapPage : ContentPage
                 StrokeColor = polyLineColorS,
             };
 
-            // Each segment adds its two end points to one green polyline.
+            // Each segment adds its two end points to the polyline of its type's colour.
             foreach (MapPolyline m in polyLineList)
             {
-                routeLine1.Geopath.Add(new(m.latitude1, m.longitude1));
-                routeLine1.Geopath.Add(new(m.latitude2, m.longitude2));
+                Polyline routeLine = m.colorCode == "S" ? routeLine3 : m.colorCode == "A" ? routeLine2 : routeLine1;
+                routeLine.Geopath.Add(new(m.latitude1, m.longitude1));
+                routeLine.Geopath.Add(new(m.latitude2, m.longitude2));
             }
 
             myMaps.MapElements.Add(routeLine1);
