@@ -79,7 +79,11 @@ public sealed partial class Phone
                 var shell = Window.Page as Shell ?? throw new InvalidOperationException("no tabs");
                 var section = shell.CurrentItem.Items.FirstOrDefault(s => s.IsVisible && s.Title.Equals(rest, StringComparison.OrdinalIgnoreCase))
                               ?? throw new InvalidOperationException("no tab " + rest);
-                shell.CurrentItem.CurrentItem = section;
+                // As the platform's tab bar does: the shell is asked, then the tab is changed.
+                if (((IShellItemController)shell.CurrentItem).ProposeSection(section))
+                {
+                    ((IElementController)shell.CurrentItem).SetValueFromRenderer(ShellItem.CurrentItemProperty, section);
+                }
                 break;
             case "back":
                 var page = Window.Page!;

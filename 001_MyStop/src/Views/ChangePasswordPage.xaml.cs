@@ -246,10 +246,6 @@ public partial class ChangePasswordPage : ContentPage
 				}
 			}
 		}
-		else
-		{
-			await ServiceHelper.GetService<IAlertService>().ShowAlertAsync(AppResources.MyStop, "Password changed successfully", "Ok");
-		}
 	}
 
 	async Task<HttpResponseMessage> SaveChangePasswordAsync()
@@ -270,6 +266,7 @@ public partial class ChangePasswordPage : ContentPage
 					// change saved
 					// save the new password
 					AppSettings.Password = entNewPassword.Text;
+					await ServiceHelper.GetService<IAlertService>().ShowAlertAsync(AppResources.MyStop, "Password changed successfully", "Ok");
 				}
 				else if (v == "-2")
 				{

@@ -46,6 +46,13 @@ namespace MyStop.Views
         {
             base.OnAppearing();
 
+            // A failed save of the notification settings is told while the page is shown.
+            if (!WeakReferenceMessenger.Default.IsRegistered<ErrorSaving>(string.Empty))
+            {
+                WeakReferenceMessenger.Default.Register<ErrorSaving>(string.Empty, async (r, m) =>
+                    await ServiceHelper.GetService<IAlertService>().ShowAlertAsync(MyStop.Resources.dic.AppResources.MyStop, m.Value, MyStop.Resources.dic.AppResources.OK));
+            }
+
             if (await Utilities.CheckInternet() == false)
                 return;
             try
