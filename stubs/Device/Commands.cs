@@ -77,7 +77,7 @@ public sealed partial class Phone
                 break;
             case "tab":
                 var shell = Window.Page as Shell ?? throw new InvalidOperationException("no tabs");
-                var section = shell.CurrentItem.Items.FirstOrDefault(s => s.IsVisible && s.Title.Equals(rest, StringComparison.OrdinalIgnoreCase))
+                var section = ((IShellItemController)shell.CurrentItem).GetItems().FirstOrDefault(s => s.Title.Equals(rest, StringComparison.OrdinalIgnoreCase))
                               ?? throw new InvalidOperationException("no tab " + rest);
                 // As the platform's tab bar does: the shell is asked, then the tab is changed.
                 if (((IShellItemController)shell.CurrentItem).ProposeSection(section))

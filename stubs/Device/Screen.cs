@@ -100,8 +100,8 @@ public sealed partial class Phone
         }
         if (Window?.Page is Shell shell && page.Navigation.ModalStack.Count == 0)
         {
-            var tabs = shell.CurrentItem?.Items.Where(section => section.IsVisible)
-                .Select(section => section == shell.CurrentItem.CurrentItem ? "[" + section.Title + "]" : section.Title);
+            var tabs = (shell.CurrentItem as IShellItemController)?.GetItems()
+                .Select(section => section == shell.CurrentItem!.CurrentItem ? "[" + section.Title + "]" : section.Title);
             text.Append("tabs: ").AppendLine(string.Join(" | ", tabs ?? []));
         }
         return text.ToString().TrimEnd();
