@@ -107,6 +107,8 @@ public partial class AppShell
             // Reacts only to tab selection changes; all other property notifications return at
             // once.
             if (string.IsNullOrEmpty(e.PropertyName) || e.PropertyName != nameof(CurrentItem)) return;
+            // The resume checks whether the Map tab is the one shown.
+            App.CurrentApp.IsMapPageInFocus = MyTabbar.CurrentItem?.Title == "Map";
             if (Globals.CheckInternetLogin)
             {
                 await Utilities.RefreshAfterInternetAvailable();
