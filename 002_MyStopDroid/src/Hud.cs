@@ -5,7 +5,7 @@ using Android.Views.InputMethods;
 
 namespace MyStop.Droid
 {
-	public class Hud: IHud
+	public class Hud: IHud, MyStop.Interfaces.IHud
 	{
 		public void Show()
 		{

@@ -22,7 +22,7 @@ namespace MyStop.Droid
               DataScheme = "ixrolia.garbero",
               DataHost = "mystop"
               )]
-    public class MainActivity : global::Xamarin.Forms.Platform.Android.FormsApplicationActivity, ILoginManager
+    public class MainActivity : global::Xamarin.Forms.Platform.Android.FormsApplicationActivity, ILoginManager, MyStop.Interfaces.IPushNotificationManager
     {
         public const string TAG = "MainActivity";
 
@@ -74,7 +74,7 @@ namespace MyStop.Droid
             {
                 CreateAndShowDialog(msg, "My Stop");
 			}
-			LoadApplication(new App(this));
+			LoadApplication(new App());
         }
 
 		public bool IsPlayServicesAvailable()
@@ -133,20 +133,18 @@ namespace MyStop.Droid
 
         public override void OnBackPressed()
         {
-            // The shared app decides whether back navigation leaves the activity; when DoBack is
-            // false the press is consumed.
-            if (App.current.DoBack) 
-                base.OnBackPressed();
+            // The current shared app has no back-navigation gate, so the press always goes back.
+            base.OnBackPressed();
         }
 
 		public void ShowMainPage()
 		{
-			App.current.MainPage = App.GetMainPage();
+			App.CurrentApp.MainPage = App.CurrentApp.GetShell();
 		}
 
 		public void Logout()
 		{
-			App.current.MainPage = App.GetLoginPage(this);
+			App.Logout();
 		}
 
 		public void RegisterForNotifications(string tag)

@@ -7,7 +7,7 @@ namespace MyStop.Droid
     /// Appends text to a file under a fixed folder on external storage, creating the folder the
     /// first time it is missing.
     /// </summary>
-    public class SaveFile : ISaveFile
+    public class SaveFile : ISaveFile, MyStop.Interfaces.ISaveFileManager
     {
         public void SaveText(string fileName, string content)
         {

@@ -68,22 +68,23 @@ public sealed class MainLoop : SynchronizationContext, IDispatcher, IDispatcherP
         SetSynchronizationContext(this);
         foreach (var action in queue.GetConsumingEnumerable())
         {
-            try
+            Run(action);
+            if (Interlocked.Decrement(ref pending) == 0 && Idle != null)
             {
-                action();
+                Run(Idle);
             }
-            catch (Exception ex)
-            {
-                Console.Error.WriteLine("[main thread] " + ex);
-            }
-            finally
-            {
-                Interlocked.Decrement(ref pending);
-            }
-            if (!IsBusy)
-            {
-                Idle?.Invoke();
-            }
+        }
+    }
+
+    static void Run(Action action)
+    {
+        try
+        {
+            action();
+        }
+        catch (Exception ex)
+        {
+            Console.Error.WriteLine("[main thread] " + ex);
         }
     }
 

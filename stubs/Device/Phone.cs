@@ -124,6 +124,15 @@ public sealed partial class Phone : IPlatformApplication
         Say(lastScreen = DescribeScreen(app.MainPage));
         Window = (Window)((IApplication)app).CreateWindow(new ActivationState(context));
         Window.Handler = new PhoneWindowHandler(context);
+        // A page that is shown is drawn, however soon it is replaced.
+        Window.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(Window.Page))
+            {
+                PrintIfChanged();
+            }
+        };
+        Window.ModalPushed += (_, _) => PrintIfChanged();
         ((IWindow)Window).Created();
         ((IWindow)Window).Activated();
     }

@@ -55,16 +55,19 @@ public sealed partial class Phone
     /// </summary>
     void ShowShellContent()
     {
+        Draw(Window.Page);
         if (Window.Page is Shell { CurrentItem.CurrentItem.CurrentItem: IShellContentController content })
         {
             content.GetOrCreateContent();
         }
-        foreach (var page in new[] { Window.Page, TopPage })
+        Draw(TopPage);
+    }
+
+    void Draw(Page? page)
+    {
+        if (page is { Handler: null })
         {
-            if (page is { Handler: null })
-            {
-                page.Handler = new PhonePageHandler(Window.Handler!.MauiContext!);
-            }
+            page.Handler = new PhonePageHandler(Window.Handler!.MauiContext!);
         }
     }
 

@@ -30,7 +30,7 @@ public sealed class Service : IAsyncDisposable
 }
 
 /// <summary>A phone: the app on the phone stand-in, with its own device folder.</summary>
-public sealed class Phone(Service service, string? location = null)
+public sealed class Phone(Service service, bool offline = false)
 {
     /// <summary>The phone stand-in as its own build left it, beside this test build.</summary>
     static readonly string DeviceProgram = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..",
@@ -54,10 +54,7 @@ public sealed class Phone(Service service, string? location = null)
         };
         start.Environment["MYSTOP_DIRECTORY_URL"] = service.Url + "/api/";
         start.Environment["MYSTOP_DEVICE_DATA"] = Folder;
-        if (location != null)
-        {
-            start.Environment["MYSTOP_LOCATION"] = location;
-        }
+        start.Environment["MYSTOP_OFFLINE"] = offline ? "1" : "0";
         var output = new System.Text.StringBuilder();
         using var process = new Process { StartInfo = start };
         process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };

@@ -7,14 +7,14 @@ using Android.Gms.Maps.Model;
 using Android.Graphics;
 using Android.OS;
 using Android.Views;
-using MyStop.models;
+using MyStop.Models;
 using MyStop.Droid.Renderers;
 
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using Color = Android.Graphics.Color;
 using Point = Xamarin.Forms.Point;
-using MyStop.views;
+using MyStop.Views;
 using MyStop.Helpers;
 
 namespace MyStop.Droid.Renderers
@@ -283,10 +283,10 @@ namespace MyStop.Droid.Renderers
                     return;
                 }
 
-                if (App.current.CurrentSelectedStudent != null)
+                if (App.CurrentApp.CurrentSelectedStudent != null)
                 {
-                    _headerRow = App.current.CurrentSelectedStudent.FullName;
-                    CustomMapView.HeaderRow = App.current.CurrentSelectedStudent.FullName;
+                    _headerRow = App.CurrentApp.CurrentSelectedStudent.FullName;
+                    CustomMapView.HeaderRow = App.CurrentApp.CurrentSelectedStudent.FullName;
                 }
                 else
                 {
@@ -338,7 +338,7 @@ namespace MyStop.Droid.Renderers
 
                 if (App.user.ParentRecord != null)
                 {
-                    var student = App.user.ParentRecord.Students.FirstOrDefault(i => i.RecordID == App.current.CurrentSelectedStudent.RecordId);
+                    var student = App.user.ParentRecord.Students.FirstOrDefault(i => i.RecordID == App.CurrentApp.CurrentSelectedStudent.RecordId);
 
                     if (student != null)
                     {
@@ -542,12 +542,12 @@ namespace MyStop.Droid.Renderers
                                 // The two-sample cache is only restored when exactly two recent
                                 // samples exist. Otherwise it stays null until ShowVehicle seeds
                                 // it.
-                                if (App.current.BusData != null && App.current.BusData.Count == 2)
+                                if (App.CurrentApp.BusData != null && App.CurrentApp.BusData.Count == 2)
                                 {
 
                                     int i = 0;
                                     _recentBusData = new BusData[2];
-                                    foreach (BusData busData in App.current.BusData)
+                                    foreach (BusData busData in App.CurrentApp.BusData)
                                     {
                                         _recentBusData[i] = busData;
                                         i = i + 1;
@@ -604,7 +604,7 @@ namespace MyStop.Droid.Renderers
 
                 if (App.user.ParentRecord != null)
                 {
-                    student = App.user.ParentRecord.Students.FirstOrDefault(i => i.RecordID == App.current.CurrentSelectedStudent.RecordId);
+                    student = App.user.ParentRecord.Students.FirstOrDefault(i => i.RecordID == App.CurrentApp.CurrentSelectedStudent.RecordId);
 
                     if (student != null)
                     {
@@ -625,13 +625,13 @@ namespace MyStop.Droid.Renderers
                     {
                         _line1 = "";
                         
-                            if (!string.IsNullOrWhiteSpace(_routeData.OrigBusBeforeOverRide_Route) && _routeData.OrigBusBeforeOverRide_Route != App.current.CurrentSelectedVehicleId)
+                            if (!string.IsNullOrWhiteSpace(_routeData.OrigBusBeforeOverRide_Route) && _routeData.OrigBusBeforeOverRide_Route != App.CurrentApp.CurrentSelectedVehicleId)
                             {
-                                _line1 = "Bus " + App.current.CurrentSelectedVehicleId + " (Sub for " + _routeData.OrigBusBeforeOverRide_Route + ") is not active.";
+                                _line1 = "Bus " + App.CurrentApp.CurrentSelectedVehicleId + " (Sub for " + _routeData.OrigBusBeforeOverRide_Route + ") is not active.";
                             }
                             else
                             {
-                                _line1 = "Bus " + App.current.CurrentSelectedVehicleId + " is not active.";
+                                _line1 = "Bus " + App.CurrentApp.CurrentSelectedVehicleId + " is not active.";
                             }
                             
                         CustomMapView.InfoTextLine1 = _line1;
@@ -844,14 +844,14 @@ namespace MyStop.Droid.Renderers
                     if (_UIVehNotRunningMsg)
                     {
                         _line1 = "";
-                        if (!string.IsNullOrWhiteSpace(_routeData.OrigBusBeforeOverRide_Route) && _routeData.OrigBusBeforeOverRide_Route != App.current.CurrentSelectedVehicleId)
+                        if (!string.IsNullOrWhiteSpace(_routeData.OrigBusBeforeOverRide_Route) && _routeData.OrigBusBeforeOverRide_Route != App.CurrentApp.CurrentSelectedVehicleId)
                         {
-                            var text1 = "Bus " + App.current.CurrentSelectedVehicleId + " (Sub for " + _routeData.OrigBusBeforeOverRide_Route + ") is not running scheduled route.";
+                            var text1 = "Bus " + App.CurrentApp.CurrentSelectedVehicleId + " (Sub for " + _routeData.OrigBusBeforeOverRide_Route + ") is not running scheduled route.";
                             _line1 = text1;
                         }
                         else
                         {
-                            var text1 = "Bus " + App.current.CurrentSelectedVehicleId + " is not running scheduled route.";
+                            var text1 = "Bus " + App.CurrentApp.CurrentSelectedVehicleId + " is not running scheduled route.";
                             _line1 = text1;
                         }
                         CustomMapView.InfoTextLine1 = _line1;
@@ -1312,14 +1312,14 @@ namespace MyStop.Droid.Renderers
                 if (_UIVehNotRunningMsg)
                 {
                     _line1 = "";
-                    if (!string.IsNullOrWhiteSpace(_routeData.OrigBusBeforeOverRide_Route) && _routeData.OrigBusBeforeOverRide_Route != App.current.CurrentSelectedVehicleId)
+                    if (!string.IsNullOrWhiteSpace(_routeData.OrigBusBeforeOverRide_Route) && _routeData.OrigBusBeforeOverRide_Route != App.CurrentApp.CurrentSelectedVehicleId)
                     {
-                        var text1 = "Bus " + App.current.CurrentSelectedVehicleId + " (Sub for " + _routeData.OrigBusBeforeOverRide_Route + ") is not running scheduled route.";
+                        var text1 = "Bus " + App.CurrentApp.CurrentSelectedVehicleId + " (Sub for " + _routeData.OrigBusBeforeOverRide_Route + ") is not running scheduled route.";
                         _line1 = text1;
                     }
                     else
                     {
-                        var text1 = "Bus " + App.current.CurrentSelectedVehicleId + " is not running scheduled route.";
+                        var text1 = "Bus " + App.CurrentApp.CurrentSelectedVehicleId + " is not running scheduled route.";
                         _line1 = text1;
                     }
                     CustomMapView.InfoTextLine1 = _line1;
@@ -1573,18 +1573,18 @@ namespace MyStop.Droid.Renderers
 
             if (Versioning.IsNewerThan(Versioning.V10151271))
             {
-                if (App.current.BusData != null)
+                if (App.CurrentApp.BusData != null)
                 {
 
-                    // The two-slot cache is seeded from App.current.BusData only when it holds
+                    // The two-slot cache is seeded from App.CurrentApp.BusData only when it holds
                     // exactly two entries. Any other count leaves the cache as it was.
                     if (_recentBusData == null || _recentBusData[0] == null || _recentBusData[1] == null)
                     {
-                        if (App.current.BusData.Count == 2)
+                        if (App.CurrentApp.BusData.Count == 2)
                         {
                             int i = 0;
                             _recentBusData = new BusData[2];
-                            foreach (BusData busData1 in App.current.BusData)
+                            foreach (BusData busData1 in App.CurrentApp.BusData)
                             {
                                 _recentBusData[i] = busData1;
                                 i = i + 1;
@@ -1789,11 +1789,11 @@ namespace MyStop.Droid.Renderers
                     {
                         if (!string.IsNullOrWhiteSpace(busData.OrigBusBeforeOverRide_Vehicle))
                         {
-                            _line1 = "Bus "+ App.current.CurrentSelectedVehicleId + " (Sub for "+busData.OrigBusBeforeOverRide_Vehicle+") is at [calculating...]. ";
+                            _line1 = "Bus "+ App.CurrentApp.CurrentSelectedVehicleId + " (Sub for "+busData.OrigBusBeforeOverRide_Vehicle+") is at [calculating...]. ";
                         }
                         else
                         {
-                            _line1 = "Bus " + App.current.CurrentSelectedVehicleId + " is at [calculating...]. ";
+                            _line1 = "Bus " + App.CurrentApp.CurrentSelectedVehicleId + " is at [calculating...]. ";
                         }
 
                     }
@@ -1801,11 +1801,11 @@ namespace MyStop.Droid.Renderers
                     {
                         if (!string.IsNullOrWhiteSpace(busData.OrigBusBeforeOverRide_Vehicle))
                         {
-                            _line1 = "Bus " + App.current.CurrentSelectedVehicleId + " (Sub for " + busData.OrigBusBeforeOverRide_Vehicle + ") is at " + busData.ClosestStreet + ". ";
+                            _line1 = "Bus " + App.CurrentApp.CurrentSelectedVehicleId + " (Sub for " + busData.OrigBusBeforeOverRide_Vehicle + ") is at " + busData.ClosestStreet + ". ";
                         }
                         else
                         {
-                            _line1 = "Bus " + App.current.CurrentSelectedVehicleId + " is at " + busData.ClosestStreet + ". ";
+                            _line1 = "Bus " + App.CurrentApp.CurrentSelectedVehicleId + " is at " + busData.ClosestStreet + ". ";
                         }
 
                     }
@@ -1850,14 +1850,14 @@ namespace MyStop.Droid.Renderers
                 if (_UIVehNotRunningMsg)
                 {
                     _line1 = "";
-                    if (!string.IsNullOrWhiteSpace(_routeData.OrigBusBeforeOverRide_Route) && _routeData.OrigBusBeforeOverRide_Route != App.current.CurrentSelectedVehicleId)
+                    if (!string.IsNullOrWhiteSpace(_routeData.OrigBusBeforeOverRide_Route) && _routeData.OrigBusBeforeOverRide_Route != App.CurrentApp.CurrentSelectedVehicleId)
                     {
-                        _line1 = "Bus " + App.current.CurrentSelectedVehicleId + " (Sub for " + _routeData.OrigBusBeforeOverRide_Route + ") is not active.";
+                        _line1 = "Bus " + App.CurrentApp.CurrentSelectedVehicleId + " (Sub for " + _routeData.OrigBusBeforeOverRide_Route + ") is not active.";
 
                     }
                     else
                     {
-                        _line1 = "Bus " + App.current.CurrentSelectedVehicleId + " is not active.";
+                        _line1 = "Bus " + App.CurrentApp.CurrentSelectedVehicleId + " is not active.";
                     }
 
                     CustomMapView.InfoTextLine1 = _line1;
@@ -2164,19 +2164,19 @@ namespace MyStop.Droid.Renderers
             double testLat = 37;
             double testLng = -22;
 
-            if (App.current != null && App.current.CurrentClient != null && App.current.CurrentClient.Latitude != null && App.current.CurrentClient.Longitude != null)
+            if (App.CurrentApp != null && App.CurrentApp.CurrentClient != null && App.CurrentApp.CurrentClient.Latitude != null && App.CurrentApp.CurrentClient.Longitude != null)
             {
-                if (App.current.CurrentClient.Latitude != null)
+                if (App.CurrentApp.CurrentClient.Latitude != null)
                 {
-                    if (App.current.CurrentClient.Longitude != null)
+                    if (App.CurrentApp.CurrentClient.Longitude != null)
                     {
-                        if (App.current.CurrentClient.Latitude != null)
+                        if (App.CurrentApp.CurrentClient.Latitude != null)
                         {
-                            if (App.current.CurrentClient.Longitude != null)
+                            if (App.CurrentApp.CurrentClient.Longitude != null)
                             {
-                                testLat = App.current.CurrentClient.Latitude.GetValueOrDefault();
+                                testLat = App.CurrentApp.CurrentClient.Latitude.GetValueOrDefault();
 
-                                testLng = App.current.CurrentClient.Longitude.GetValueOrDefault();
+                                testLng = App.CurrentApp.CurrentClient.Longitude.GetValueOrDefault();
                             }
                         }
                     }
@@ -2191,12 +2191,12 @@ namespace MyStop.Droid.Renderers
                     testLat = Convert.ToDouble(AppSettings.LastKnownLatitude);
                     testLng = Convert.ToDouble(AppSettings.LastKnownLongitude);
                 }
-                else if (App.current != null)
+                else if (App.CurrentApp != null)
                 {
                     //geo check
-                    if (App.current.geolocatorViewModel != null)
+                    if (App.CurrentApp.geolocatorViewModel != null)
                     {
-                        var pos = App.current.geolocatorViewModel;
+                        var pos = App.CurrentApp.geolocatorViewModel;
                         if (pos != null)
                         {
                             if (pos.HasPosition)

@@ -9,7 +9,7 @@ using Android.Support.V4.App;
 using Android.Util;
 using Firebase.Iid;
 using Java.Net;
-using MyStop.models;
+using MyStop.Models;
 using WindowsAzure.Messaging;
 using MyStop.Helpers;
 using Android;
@@ -66,7 +66,7 @@ namespace MyStop.Droid.Utilities
 
             if (hub != null)
             {
-                var devices = new DeviceInfo();
+                var devices = new MyDeviceInfo();
                 // Serial, LoginGuid and the device id become tags, so pushes can target this user,
                 // this device or the serial. Null values are added as they stand.
                 tags.Add(Serial);

@@ -7,7 +7,7 @@ using Android.Util;
 using Firebase.Messaging;
 using System;
 using Android.Graphics;
-using MyStop.models;
+using MyStop.Models;
 using System.Xml.Serialization;
 using System.IO;
 using System.Timers;
@@ -195,7 +195,7 @@ namespace MyStop.Droid.Utilities
                         {
                             // The logout runs only after the user taps Ok, so the password-change
                             // text stays on screen until it is acknowledged.
-                            App.Logout(message);
+                            App.Logout();
                         }
                     });
 
