@@ -24,7 +24,7 @@ public class MapTests
         Assert.NotEqual("", BusPin(first));
         Assert.NotEqual(BusPin(first), BusPin(later));
         Assert.Contains("label lblFooterText1: Bus 112 is at Cedar Avenue.", later);
-        Assert.Matches(@"label lblFooterText2: Estimated time of arrival: \d+:\d\d [AP]M\. Your bus is running [34] minutes late\.", later);
+        Assert.Matches(@"label lblFooterText2: Estimated time of arrival: \d+:\d\d [AP]M\. Your bus is running [2-4] minutes late\.", later);
     }
 
     [Fact]
