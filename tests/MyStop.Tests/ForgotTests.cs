@@ -4,6 +4,10 @@ namespace MyStop.Tests;
 public class ForgotTests
 {
     const string Sent = "[alert] My Stop: The requested Password information has been sent to the provided email address.";
+    /// <summary>Jane logs in and out, so the phone is known, then fills in the forgot password page.</summary>
+    static readonly string[] FillForgotPasswordAfterLogout =
+        [.. LoginTests.LogInAsJane, "tab Setup", "tap btnLogout", "tap lblForgotUserPwd", "type entUsername jdoe", "type entEmailAddress jane.doe@example.com"];
+
     const string UsernameSent = "[alert] My Stop: The requested Username information has been sent to the provided email address.";
 
     [Fact]
@@ -51,12 +55,7 @@ public class ForgotTests
     {
         await using var service = new Service();
         var screen = new Phone(service).Run([
-            .. LoginTests.LogInAsJane,
-            "tab Setup",
-            "tap btnLogout",
-            "tap lblForgotUserPwd",
-            "type entUsername jdoe",
-            "type entEmailAddress jane.doe@example.com",
+            .. FillForgotPasswordAfterLogout,
             "tap btnOK",
             "tap lblForgetUsername",
             "tap btnOK",
@@ -77,12 +76,7 @@ public class ForgotTests
     {
         await using var service = new Service();
         var screen = new Phone(service).Run([
-            .. LoginTests.LogInAsJane,
-            "tab Setup",
-            "tap btnLogout",
-            "tap lblForgotUserPwd",
-            "type entUsername jdoe",
-            "type entEmailAddress jane.doe@example.com",
+            .. FillForgotPasswordAfterLogout,
             (Action)(() => service.Store.Districts.Single(d => d.Serial == "NVS-1001").Path = "northvalley-new"),
             "tap btnOK"]);
 

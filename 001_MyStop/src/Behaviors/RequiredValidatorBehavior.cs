@@ -24,8 +24,10 @@ namespace MyStop.Behaviors
 
 		private void bindable_TextChanged(object sender, TextChangedEventArgs e)
 		{
-			IsValid = !string.IsNullOrWhiteSpace(e.NewTextValue);
+			IsValid = Accepts(e.NewTextValue);
 		}
+
+		protected virtual bool Accepts(string text) => !string.IsNullOrWhiteSpace(text);
 
 		protected override void OnDetachingFrom(Entry bindable)
 		{
