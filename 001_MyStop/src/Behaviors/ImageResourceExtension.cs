@@ -1,6 +1,5 @@
 using System;
-using Xamarin.Forms.Xaml;
-using Xamarin.Forms;
+using Microsoft.Maui.Controls.Xaml;
 namespace MyStop.Behaviors
 {
     [ContentProperty("Source")]

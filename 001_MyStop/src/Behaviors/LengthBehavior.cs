@@ -1,5 +1,3 @@
-using Xamarin.Forms;
-
 namespace MyStop.Behaviors
 {
 	/// <summary>
@@ -61,7 +59,7 @@ namespace MyStop.Behaviors
 			else
 			{
 				IsValid = true;
-				((Entry)sender).TextColor = Color.Default;
+				((Entry)sender).TextColor = null;
 			}
 		}
 

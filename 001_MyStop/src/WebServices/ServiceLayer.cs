@@ -1,4 +1,5 @@
-using MyStop.models;
+using MyStop.Models;
+using MyStop.Services;
 using System.Net.Http;
 
 namespace MyStop.WebServices
@@ -13,7 +14,7 @@ namespace MyStop.WebServices
             if (!response.IsSuccessStatusCode)
                 return MyStopHttpClient.Azure.GetClientError<ClientsResponse>(response);
 
-            return MyStopHttpClient.Azure.GetClientData<ClientsResponse>(response);
+            return MyStopHttpClient.Azure.GetClientData<ClientsResponse>(response).Result;
         }
 
         private static ServiceLayer current;
