@@ -25,14 +25,15 @@ namespace MyStop
             this.Children.Add(new SetupPage());
 
 			// Blocks the constructor until the messaging info arrives, so the optional tab is
-			// already present when the page first shows. The tab is added only when OpcEnabled is
-			// true, and a null result adds nothing.
+			// already present when the page first shows. The tab is added here, on the caller's
+			// thread, only when OpcEnabled is true, and a null result adds nothing.
+			MessagingInfo opcinfo = null;
 			Task.Run(async () => {
 				var d = new Helpers.DataHelper();
-				var opcinfo = await d.GetDistrictMessagingInfo();
-				if(opcinfo?.OpcEnabled == true)
-					this.Children.Add(new MyStop.views.MessagePage(opcinfo)); 
+				opcinfo = await d.GetDistrictMessagingInfo();
 			}).Wait();
+			if(opcinfo?.OpcEnabled == true)
+				this.Children.Add(new MyStop.views.MessagePage(opcinfo)); 
 
             // Your are on the map page needs to be true so commands on this pages can succeed.
             if(this.CurrentPage.Title == AppStrings.Map)

@@ -18,7 +18,7 @@ namespace MyStop.Droid
 {
     
     [IntentFilter(new[] { Android.Content.Intent.ActionView },
-              Categories = new[] { Android.Content.Intent.ActionView, Android.Content.Intent.CategoryDefault, Android.Content.Intent.CategoryBrowsable },
+              Categories = new[] { Android.Content.Intent.CategoryDefault, Android.Content.Intent.CategoryBrowsable },
               DataScheme = "ixrolia.garbero",
               DataHost = "mystop"
               )]
@@ -162,9 +162,10 @@ namespace MyStop.Droid
 
 		protected override void OnDestroy()
 		{
-			// Cleared first so services see no activity while it is being torn down, and any
-			// overlay still on screen is dismissed.
-			instance = null;
+			// Cleared first, unless a newer activity has taken its place, so services see no
+			// activity while it is being torn down, and any overlay still on screen is dismissed.
+			if (instance == this)
+				instance = null;
 
 			if (AndroidHUD.AndHUD.Shared != null && AndroidHUD.AndHUD.Shared.CurrentDialog != null && AndroidHUD.AndHUD.Shared.CurrentDialog.IsShowing)
 			{

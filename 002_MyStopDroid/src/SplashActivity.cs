@@ -25,6 +25,9 @@ namespace MyStop.Droid
             });
             SetContentView(Resource.Layout.Splash);
             await Task.Delay(1000);
+            // The user may have left the splash during the wait.
+            if (IsFinishing)
+                return;
             // The extra is present only when the launch came from a tapped notification; a normal
             // launcher start gives null and takes the plain path.
             var b = Intent.GetStringExtra("notification");

@@ -4,14 +4,15 @@ namespace MyStop.Tests;
 public class AppLifeTests
 {
     [Fact]
-    public async Task SleepStopsTheMapRefreshAndResumeStartsItAgain()
+    public async Task SleepStopsTheMapRefreshAndResumeStartsItAgainWithTheStudentPicker()
     {
         await using var service = new Service();
-        var screen = new Phone(service).Run([.. LoginTests.LogInAsJane, "sleep", "wait 22", "resume", "wait 22"]);
+        var screen = new Phone(service).Run([.. LoginTests.LogInAsJane, "sleep", "wait 22", "resume", "wait 22", "pick pickerStudent Ben Doe"]);
 
         Assert.DoesNotContain("Refreshing data", screen.After("wait 22", 1));
         Assert.Contains("[busy] Refreshing data...", screen.After("wait 22", 2));
         Assert.Contains("label lblFooterText1: Bus 112 is at Cedar Avenue.", screen.After("wait 22", 2));
+        Assert.Contains("label lblFooterText1: Bus 207 is not active.", screen.After("pick pickerStudent Ben Doe"));
     }
 
     [Fact]

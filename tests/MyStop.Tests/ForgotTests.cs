@@ -72,15 +72,21 @@ public class ForgotTests
     }
 
     [Fact]
-    public async Task ForgotPasswordFindsTheDistrictAgainWhenItsServiceMoved()
+    public async Task ForgotPasswordAndUsernameFindTheDistrictAgainWhenItsServiceMoved()
     {
         await using var service = new Service();
+        var northValley = service.Store.Districts.Single(d => d.Serial == "NVS-1001");
         var screen = new Phone(service).Run([
             .. FillForgotPasswordAfterLogout,
-            (Action)(() => service.Store.Districts.Single(d => d.Serial == "NVS-1001").Path = "northvalley-new"),
+            (Action)(() => northValley.Path = "northvalley-new"),
+            "tap btnOK",
+            "tap lblForgetUsername",
+            "type entEmailAddress jane.doe@example.com",
+            (Action)(() => northValley.Path = "northvalley-newer"),
             "tap btnOK"]);
 
         Assert.Contains(Sent, screen.After("tap btnOK", 2));
-        Assert.Single(service.Store.Mail);
+        Assert.Contains(UsernameSent, screen.After("tap btnOK", 3));
+        Assert.Equal(2, service.Store.Mail.Count);
     }
 }

@@ -75,7 +75,7 @@ public class SetupTests
     }
 
     [Fact]
-    public async Task AFailedPasswordChangeIsNotReportedAsDone()
+    public async Task AnExpiredSessionIsRenewedForAPasswordChangeAndARefusedChangeIsNotReportedAsDone()
     {
         await using var service = new Service();
         var screen = new Phone(service).Run([
@@ -85,10 +85,16 @@ public class SetupTests
             "type entNewPassword new#pass1",
             "type entConfirmNewPassword new#pass1",
             (Action)service.Store.Sessions.Clear,
+            "tap btnSubmit",
+            "type entCurrentPassword new#pass1",
+            "type entNewPassword new#pass2",
+            "type entConfirmNewPassword new#pass2",
+            (Action)(() => service.Store.Districts.SelectMany(d => d.Parents).Single(p => p.UserName == "jdoe").LoginGUID = "another"),
             "tap btnSubmit"]);
 
-        Assert.Contains("[alert] My Stop: Unable to change password.", screen.After("tap btnSubmit"));
-        Assert.DoesNotContain("Password changed successfully", screen.After("tap btnSubmit"));
+        Assert.Contains("[alert] My Stop: Password changed successfully", screen.After("tap btnSubmit"));
+        Assert.Contains("[alert] My Stop: Unable to change password.", screen.After("tap btnSubmit", 2));
+        Assert.DoesNotContain("Password changed successfully", screen.After("tap btnSubmit", 2));
     }
 
     [Fact]
@@ -103,6 +109,7 @@ public class SetupTests
             "type entEmailAddress jane@",
             "tap OK",
             "type entEmailAddress jane@newmail.example",
+            (Action)service.Store.Sessions.Clear,
             "tap OK",
             "tap Cancel",
             "tap lblAddEditEmail"]);

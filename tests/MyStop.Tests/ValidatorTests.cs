@@ -34,4 +34,16 @@ public class ValidatorTests
 
         Assert.Equal(valid, validator.IsValid);
     }
+
+    [Fact]
+    public void LengthValidatorTakesAClearedEntryAsEmpty()
+    {
+        var validator = new LengthBehavior();
+        var entry = new Entry { Text = "abc" };
+        entry.Behaviors.Add(validator);
+
+        entry.Text = null;
+
+        Assert.False(validator.IsValid);
+    }
 }

@@ -44,15 +44,16 @@ namespace MyStop.Behaviors
 		private void bindable_TextChanged(object sender, TextChangedEventArgs e)
 		{
 			// Writing the trimmed text raises TextChanged again, so the validity check below runs
-			// once more with the shortened text.
-			if (e.NewTextValue.Length > 0 && e.NewTextValue.Length > MaxLength)
+			// once more with the shortened text. Text set to null counts as empty.
+			var newText = e.NewTextValue ?? string.Empty;
+			if (newText.Length > 0 && newText.Length > MaxLength)
 			{
-				((Entry)sender).Text = e.NewTextValue.Substring(0, MaxLength);
+				((Entry)sender).Text = newText.Substring(0, MaxLength);
 			}
 
 			// Validity is judged on the untrimmed new text; with MinLength 0 an empty entry is
 			// still invalid.
-			if (e.NewTextValue.Length <= 0 || e.NewTextValue.Length < MinLength)
+			if (newText.Length <= 0 || newText.Length < MinLength)
 			{
 				IsValid = false;
 			}

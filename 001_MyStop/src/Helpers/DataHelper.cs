@@ -479,8 +479,8 @@ namespace MyStop.Helpers
                         {
                             //Clearing all scan data from the student to prevent any chance of having multiple days of scans data in the main list
                             student1.StudentScans.Clear();
-                            stuListTemp.Add(student1);
                         }
+                        stuListTemp.Add(student1);
                     }
 
                     var studentReportList = new List<StudentRecord>();
@@ -617,7 +617,7 @@ namespace MyStop.Helpers
 
                                     response = pt.Result;
                                 }
-                            });
+                            }).Unwrap();
                     }
 
                     return response;
@@ -1249,7 +1249,7 @@ namespace MyStop.Helpers
 
                                 response = pt.Result;
                             }
-                        });
+                        }).Unwrap();
                 }
 
                 return response;
@@ -1600,6 +1600,7 @@ namespace MyStop.Helpers
                     }
                     else
                     {
+                        resp.StatusCode = response.StatusCode;
                         resp.ReasonPhrase = "Unable to change password";
                     }
                 }
@@ -1671,6 +1672,7 @@ namespace MyStop.Helpers
                     }
                     else
                     {
+                        resp.StatusCode = response.StatusCode;
                         resp.ReasonPhrase = "Unable to save email";
                     }
                 }
@@ -1806,6 +1808,7 @@ namespace MyStop.Helpers
                     }
                     else
                     {
+                        resp.StatusCode = response.StatusCode;
                         resp.ReasonPhrase = "Unable to retrieve user name";
                     }
                 }

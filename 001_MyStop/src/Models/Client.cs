@@ -67,8 +67,7 @@ namespace MyStop.Models {
         }
 
         /// <summary>
-        /// Cached the same way as GetClosestCommand. Its can-execute delegate assigns HasPosition =
-        /// true and returns true, so the command is always enabled.
+        /// Cached the same way as GetClosestCommand. It needs no position, so it can always execute.
         /// </summary>
         public Command GetAllCommand
         {
@@ -76,7 +75,7 @@ namespace MyStop.Models {
             {
                 return getAllCommand != null ? getAllCommand
                     : getAllCommand = new Command(
-                    async () => await GetAllClients(), () => App.CurrentApp.geolocatorViewModel.HasPosition = true);
+                    async () => await GetAllClients(), () => true);
             }
         }
 

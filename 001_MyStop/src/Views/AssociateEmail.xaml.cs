@@ -216,8 +216,8 @@ namespace MyStop.views
                     HttpResponseMessage emailResponse = new HttpResponseMessage();
                     // The save is retried once with the same email after the auto-login.
                     // AppSettings.LoginGuid is read again here, so the retry picks up whatever
-                    // value it holds after CanAutoLogin. A second failure that is not a 200 falls
-                    // out with no alert.
+                    // value it holds after CanAutoLogin. A second failure that is not a 200 is
+                    // told.
                     emailResponse = await dataHelper.UpdateEmail(email, AppSettings.LoginGuid);
                     if (emailResponse.StatusCode == System.Net.HttpStatusCode.OK)
                     {
@@ -255,6 +255,11 @@ namespace MyStop.views
                         }
                         return;
                     }
+                    else
+                    {
+                        if (hud != null) hud.Dismiss();
+                        await DisplayAlert("My Stop", emailResponse.ReasonPhrase, "Ok");
+                    }
                 }
             }
             else if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
@@ -265,29 +270,29 @@ namespace MyStop.views
                 {
                     var uri = "ClientListAdmin/getclientbyserialnumber/" + AppSettings.Serial;
                     HttpResponseMessage content1 = new HttpResponseMessage();
-                    // This blocks on .Result inside an async handler, so the calling thread waits
-                    // for the district lookup by serial number. The lookup goes through the Azure
-                    // client, not the school district's API URL.
-                    content1 = MyStopHttpClient.Azure.GetAsync(uri).Result;
+                    // The district lookup by serial number goes through the Azure client, not the
+                    // school district's API URL.
+                    content1 = await MyStopHttpClient.Azure.GetAsync(uri);
                     if (!content1.IsSuccessStatusCode)
                     {
-                        // Where these fallbacks rewrite the status and reason, they are not
-                        // followed by any alert in this branch.
+                        // Where these fallbacks rewrite the status and reason, the reason is told.
                         response.StatusCode = System.Net.HttpStatusCode.NotFound;
                         response.ReasonPhrase = "Unable to save email";
+                        if (hud != null) hud.Dismiss();
+                        await DisplayAlert("My Stop", response.ReasonPhrase, "Ok");
                     }
                     else
                     {
-                        //Parse the response body. Blocking!
-                        var client = JsonConvert.DeserializeObject<Client>(content1.Content.ReadAsStringAsync().Result);
+                        //Parse the response body.
+                        var client = JsonConvert.DeserializeObject<Client>(await content1.Content.ReadAsStringAsync());
                         if (client != null)
                         {
                             // The flag is set before the URL comparison, so it stays true whenever
                             // a district record comes back, even when the URL has not changed.
                             AppSettings.IsSchoolDistrictFound = true;
                             // Only a changed service URL leads to a re-login and a retry. When the
-                            // lookup returns the URL already in use, the page falls through to the
-                            // "Unable to save email" status with no alert shown.
+                            // lookup returns the URL already in use, the page tells "Unable to save
+                            // email".
                             if (AppSettings.ApiUrl != client.ServiceUrl) // do not save email when school district found is same as before
                             {
                                 AppSettings.ApiUrl = client.ServiceUrl;
@@ -313,8 +318,7 @@ namespace MyStop.views
                                     {
                                         // The retried save runs inside the main-thread callback,
                                         // after the re-login has replaced the API URL. If the body
-                                        // is not "1", the hud is dismissed and nothing else is
-                                        // shown.
+                                        // is not "1", the hud is dismissed and the failure told.
                                         var updateResponse = await dataHelper.UpdateEmail(email, AppSettings.LoginGuid);
                                         if (hud != null) hud.Dismiss();
                                         if (updateResponse.Content != null && updateResponse.Content.ReadAsStringAsync().Result == "1")
@@ -339,6 +343,8 @@ namespace MyStop.views
                                                 await DisplayAlert(lblTitle.Text, lblMessage.Text, "Ok");
                                             });
                                         }
+                                        else
+                                            await DisplayAlert("My Stop", "Unable to save email", "Ok");
                                     });
                                 }
                             }
@@ -346,15 +352,24 @@ namespace MyStop.views
                             {
                                 response.StatusCode = System.Net.HttpStatusCode.NotFound;
                                 response.ReasonPhrase = "Unable to save email";
+                                if (hud != null) hud.Dismiss();
+                                await DisplayAlert("My Stop", response.ReasonPhrase, "Ok");
                             }
                         }
                         else
                         {
                             response.StatusCode = System.Net.HttpStatusCode.NotFound;
                             response.ReasonPhrase = "Unable to save email";
+                            if (hud != null) hud.Dismiss();
+                            await DisplayAlert("My Stop", response.ReasonPhrase, "Ok");
                         }
 
                     }
+                }
+                else
+                {
+                    if (hud != null) hud.Dismiss();
+                    await DisplayAlert("My Stop", AppStrings.NoNetworkConnection, "Ok");
                 }
             }
             else

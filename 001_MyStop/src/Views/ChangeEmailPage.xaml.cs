@@ -126,7 +126,11 @@ public partial class ChangeEmailPage : ContentPage
                     }
                 }
             }
-            return;
+            // A refused retry falls through to the alert below.
+            if (!canAutoLogin || response.StatusCode == HttpStatusCode.OK)
+            {
+                return;
+            }
         }
 
         if (response.StatusCode == HttpStatusCode.NotFound)
@@ -136,11 +140,11 @@ public partial class ChangeEmailPage : ContentPage
             if (Connectivity.Current.NetworkAccess == NetworkAccess.Internet)
             {
                 string url = $"ClientListAdmin/getclientbyserialnumber/{AppSettings.Serial}";
-                HttpResponseMessage res = MyStopHttpClient.Azure.GetAsync(url).Result;
+                HttpResponseMessage res = await MyStopHttpClient.Azure.GetAsync(url);
 
                 if (res.IsSuccessStatusCode)
                 {
-                    Client client = JsonConvert.DeserializeObject<Client>(res.Content.ReadAsStringAsync().Result);
+                    Client client = JsonConvert.DeserializeObject<Client>(await res.Content.ReadAsStringAsync());
                     if (client != null)
                     {
                         AppSettings.IsSchoolDistrictFound = true;
@@ -178,8 +182,13 @@ public partial class ChangeEmailPage : ContentPage
                                         }
                                         await ServiceHelper.GetService<IAlertService>().ShowAlertAsync(AppResources.MyStop, AppResources.EmailSaved, AppResources.OK);
                                     }
+                                    else
+                                    {
+                                        await ServiceHelper.GetService<IAlertService>().ShowAlertAsync(AppResources.MyStop, "Unable to save email", AppResources.OK);
+                                    }
                                 }
                             }
+                            return;
                         }
                         else
                         {
@@ -199,11 +208,10 @@ public partial class ChangeEmailPage : ContentPage
                     response.ReasonPhrase = "Unable to save email";
                 }
             }
-            return;
         }
 
-        // For any other status, the server's reason phrase is shown, or "Server error" when there
-        // is none.
+        // For any other status, and a 404 that finds no moved service, the server's reason phrase
+        // is shown, or "Server error" when there is none.
         await ServiceHelper.GetService<IAlertService>().ShowAlertAsync(AppResources.MyStop, response.ReasonPhrase ?? "Server error", AppResources.OK);
     }
 

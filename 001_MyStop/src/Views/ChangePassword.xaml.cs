@@ -330,9 +330,8 @@ namespace MyStop.views
                         errMsg = "";
                         App.user.IsLoggedIn = true;
                         HttpResponseMessage response1 = new HttpResponseMessage();
-                        // There is exactly one retry. A non-OK status on the retry falls through
-                        // with no branch, so no alert appears and the progress indicator is not
-                        // dismissed.
+                        // There is exactly one retry. A non-OK status on the retry is told as a
+                        // failure.
                         response1 = await dh.ChangePassword(newPassword);
                         if (response1.StatusCode == System.Net.HttpStatusCode.OK)
                         {
@@ -378,6 +377,12 @@ namespace MyStop.views
                                 });
                             }
                         }
+                        else
+                        {
+                            if (hud != null)
+                                hud.Dismiss();
+                            await DisplayAlert("My Stop", "Unable to change password.", "Ok");
+                        }
                     }
                 }
             }
@@ -389,7 +394,7 @@ namespace MyStop.views
                 {
                     string endpoint = "ClientListAdmin/getclientbyserialnumber/" + AppSettings.Serial;
                     HttpResponseMessage response1 = new HttpResponseMessage();
-                    response1 = MyStopHttpClient.Azure.GetAsync(endpoint).Result;
+                    response1 = await MyStopHttpClient.Azure.GetAsync(endpoint);
                     if (!response1.IsSuccessStatusCode)
                     {
                         // The reason phrase on the original response is reused as the alert text
@@ -403,7 +408,7 @@ namespace MyStop.views
                     }
                     else
                     {
-                        Client schoolDistrict = JsonConvert.DeserializeObject<Client>(response1.Content.ReadAsStringAsync().Result);
+                        Client schoolDistrict = JsonConvert.DeserializeObject<Client>(await response1.Content.ReadAsStringAsync());
                         if (schoolDistrict != null)
                         {
                             AppSettings.IsSchoolDistrictFound = true;
@@ -482,8 +487,20 @@ namespace MyStop.views
                                 }
                             }
                         }
+                        else
+                        {
+                            if (hud != null)
+                                hud.Dismiss();
+                            await DisplayAlert("My Stop", "Unable to change password.", "Ok");
+                        }
 
                     }
+                }
+                else
+                {
+                    if (hud != null)
+                        hud.Dismiss();
+                    await DisplayAlert("My Stop", "Unable to change password.", "Ok");
                 }
             }
             else

@@ -209,14 +209,14 @@ public partial class ChangePasswordPage : ContentPage
 			{
 				// Update the school district url in case it has changed
 				string webQuery = "ClientListAdmin/getclientbyserialnumber/" + AppSettings.Serial;
-				var response = MyStopHttpClient.Azure.GetAsync(webQuery).Result;
+				var response = await MyStopHttpClient.Azure.GetAsync(webQuery);
 				if (!response.IsSuccessStatusCode)
 				{
 					await ServiceHelper.GetService<IAlertService>().ShowAlertAsync(AppResources.MyStop, "Unable to change password.", AppResources.OK);
 					return;
 				}
 
-				var content = response.Content.ReadAsStringAsync().Result;
+				var content = await response.Content.ReadAsStringAsync();
 				Client? selectedClient = JsonConvert.DeserializeObject<Client>(content);
 				if (selectedClient != null)
 				{
@@ -283,6 +283,11 @@ public partial class ChangePasswordPage : ContentPage
 			{
 				await ServiceHelper.GetService<IAlertService>().ShowAlertAsync( AppResources.MyStop, "Unable to change password.", AppResources.OK);
 			}
+		}
+		// A 401 or 404 is handled by the caller; any other failure is told here.
+		else if (ret.StatusCode != HttpStatusCode.Unauthorized && ret.StatusCode != HttpStatusCode.NotFound)
+		{
+			await ServiceHelper.GetService<IAlertService>().ShowAlertAsync(AppResources.MyStop, "Unable to change password.", AppResources.OK);
 		}
 		return ret;
 	}

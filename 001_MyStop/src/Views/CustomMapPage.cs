@@ -422,7 +422,7 @@ namespace MyStop.views
         /// connection, then 401 (re-login), then other errors. Only the first non-401 error since
         /// the counter was last reset shows a dialog.
         /// </summary>
-        void FetchVehicleDataError(Page p, HttpResponseMessage arg)
+        async void FetchVehicleDataError(Page p, HttpResponseMessage arg)
         {
             try {
                 var message = "";
@@ -544,12 +544,11 @@ namespace MyStop.views
                         if (CrossConnectivity.Current.IsConnected) {
                             #region checkClient
 
-                            // The client record is looked up by serial number, and the call waits
-                            // synchronously for the result. A non-success reply shows the original
-                            // reason phrase.
+                            // The client record is looked up by serial number. A non-success reply
+                            // shows the original reason phrase.
                             var url = "ClientListAdmin/getclientbyserialnumber/" + AppSettings.Serial;
                             var response = new HttpResponseMessage();
-                            response = MyStopHttpClient.Azure.GetAsync(url).Result;
+                            response = await MyStopHttpClient.Azure.GetAsync(url);
 
                             if (!response.IsSuccessStatusCode) {
                                 Device.BeginInvokeOnMainThread(async () => {
@@ -558,7 +557,7 @@ namespace MyStop.views
                                 return;
                             }
 
-                            var result = JsonConvert.DeserializeObject<Client>(response.Content.ReadAsStringAsync().Result);
+                            var result = JsonConvert.DeserializeObject<Client>(await response.Content.ReadAsStringAsync());
                             if (result != null) {
                                 AppSettings.IsSchoolDistrictFound = true;
                                 // If the service URL has not changed, the 404 means the vehicle
@@ -658,7 +657,7 @@ namespace MyStop.views
 
         /// <summary>
         /// Bus data is requested only for a non-empty vehicle id. For an empty id, a fresh response
-        /// with the default 200 status is returned.
+        /// with the default 200 status is returned; an exception gives a failed one.
         /// </summary>
         async Task<HttpResponseMessage> GetRecentBusData(string rpVehicleId)
         {
@@ -671,7 +670,7 @@ namespace MyStop.views
                 }
             } catch (Exception e) {
                 Microsoft.AppCenter.Crashes.Crashes.TrackError(e);
-                var response = new HttpResponseMessage();
+                var response = new HttpResponseMessage(HttpStatusCode.ExpectationFailed);
                 _isRecentBusDataResultUnauth = true;
                 response.ReasonPhrase = e.Message;
                 return response;
@@ -681,9 +680,9 @@ namespace MyStop.views
 
         /// <summary>
         /// Polling loop that refreshes and then waits 10 s, for as long as the "istimerOFF"
-        /// property stays false. The key must already exist, or the method returns without
-        /// refreshing. The flag is checked again before the delay so that turning the timer off
-        /// does not leave a 10 s wait pending.
+        /// property stays false and the token is not cancelled. The key must already exist, or the
+        /// method returns without refreshing. The flag is checked again before the delay so that
+        /// turning the timer off does not leave a 10 s wait pending.
         /// </summary>
         async Task ScheduleRefresh(CancellationToken token)
         {
@@ -697,6 +696,7 @@ namespace MyStop.views
                                 await Task.Delay(TimeSpan.FromMilliseconds(10000), token);
                         } catch (TaskCanceledException tce) {
                             Microsoft.AppCenter.Crashes.Crashes.TrackError(tce);
+                            break;
                         }
                     }
                 }
@@ -760,6 +760,11 @@ namespace MyStop.views
                             return;
                         }
                         FetchVehicleDataError(this, response);
+                        // A 401 starts the polling again after the re-login; any other failure
+                        // starts it here.
+                        if (refreshInstant && response.StatusCode != HttpStatusCode.Unauthorized) {
+                            await ScheduleRefresh(token);
+                        }
                         return;
                     }
 
@@ -869,6 +874,10 @@ namespace MyStop.views
                 if (capturedException != null) {
                     var response = new HttpResponseMessage();
                     response.ReasonPhrase = capturedException.SourceException.Message;
+                    FetchVehicleDataError(this, response);
+                    if (refreshInstant) {
+                        await ScheduleRefresh(token);
+                    }
                 }
             }
         }

@@ -133,6 +133,12 @@ namespace MyStop.views
             Device.OpenUri(new Uri("mailto:" + _contactVm.DistrictEmail));
         }
 
+        protected override void OnAppearing()
+        {
+            AppSettings.IsSchoolDistrictFound = true;
+            base.OnAppearing();
+        }
+
         protected override void OnDisappearing()
         {
             // Runs on any disappearance, including when another modal is pushed over this page,

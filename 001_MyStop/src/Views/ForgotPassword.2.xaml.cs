@@ -266,9 +266,7 @@ namespace MyStop.views
                             {
                                 var ClientQuery = "ClientListAdmin/getclientbyserialnumber/" + AppSettings.Serial;
                                 HttpResponseMessage httpResponse = new HttpResponseMessage();
-                                // Blocks on .Result inside the main thread callback, so the UI
-                                // stalls until the lookup completes.
-                                httpResponse = MyStopHttpClient.Azure.GetAsync(ClientQuery).Result;
+                                httpResponse = await MyStopHttpClient.Azure.GetAsync(ClientQuery);
                                 if (!httpResponse.IsSuccessStatusCode)
                                 {
                                     response.StatusCode = System.Net.HttpStatusCode.NotFound;
@@ -280,7 +278,7 @@ namespace MyStop.views
                                 }
                                 else
                                 {
-                                    Client client = JsonConvert.DeserializeObject<Client>(httpResponse.Content.ReadAsStringAsync().Result);
+                                    Client client = JsonConvert.DeserializeObject<Client>(await httpResponse.Content.ReadAsStringAsync());
 
                                     if (client != null)
                                     {

@@ -109,8 +109,8 @@ public partial class ForgotPassword : ContentPage
                 return;
             }
                 
-            // The busy indicator is hidden only after a normal return. If the request throws, the
-            // catch block does not hide it.
+            // The busy indicator is hidden after a normal return, and by the catch block if the
+            // request throws.
             BusyIndicator.Show(BusyIndicator.ProcessingData, false);
                 
             // For dependency injection.
@@ -178,11 +178,11 @@ public partial class ForgotPassword : ContentPage
 
                 // A 404 means the current server does not know this user. The client record for
                 // this device's serial number gives the district server to retry against.
-                HttpResponseMessage response = MyStopHttpClient.Azure.GetAsync(relativeUrl).Result;
+                HttpResponseMessage response = await MyStopHttpClient.Azure.GetAsync(relativeUrl);
 
                 if (response.IsSuccessStatusCode)
                 {
-                    Client? item = JsonConvert.DeserializeObject<Client>(response.Content.ReadAsStringAsync().Result);
+                    Client? item = JsonConvert.DeserializeObject<Client>(await response.Content.ReadAsStringAsync());
 
                     // If the record is null or the request fails, nothing changes and the generic
                     // failure alert is shown.
@@ -235,8 +235,13 @@ public partial class ForgotPassword : ContentPage
         }
         catch (Exception ex)
         {
-            // Errors are only reported to Sentry, and the user sees no alert.
+            // Errors are reported to Sentry, and the user sees the generic failure alert.
             SentrySdk.CaptureException(ex);
+            BusyIndicator.Hide();
+            await ServiceHelper.GetService<IAlertService>()
+                .ShowAlertAsync(AppResources.MyStop,
+                    AppResources.CantProvidePassword,
+                    AppResources.OK);
         }
     }
 }

@@ -49,8 +49,7 @@ public partial class ForgotUserName : ContentPage
 	}
 
     /// <summary>
-    /// Exceptions are sent to Sentry and nothing is shown to the user, so a failure part way
-    /// through can leave the busy indicator on screen.
+    /// Exceptions are sent to Sentry, the busy indicator is hidden and the generic message shown.
     /// </summary>
     private async void BtnOK_Clicked(object sender, EventArgs e)
     {
@@ -76,8 +75,7 @@ public partial class ForgotUserName : ContentPage
 				return;
 			}
 
-            // This flag stays true for every outcome that does not show its own alert. A "-3"
-            // reply leaves it true, so that user sees two alerts.
+            // This flag stays true for every outcome that does not show its own alert.
             bool showUserNotReterivedMessage = true;
             var response = new HttpResponseMessage();
 
@@ -86,9 +84,8 @@ public partial class ForgotUserName : ContentPage
             response = await dataHelper.RetrieveUserName(entEmailAddress.Text);
             BusyIndicator.Hide();
 
-            // A 200 reply with content goes through the result-code checks. A reply with no
-            // content is handled in the else branch, and a non-200 status falls straight to the
-            // generic message.
+            // A 200 reply with content goes through the result-code checks. A 404 looks the
+            // district up again and retries, and any other status falls to the generic message.
             if (response.StatusCode == System.Net.HttpStatusCode.OK)
             {
                 if (response.Content != null)
@@ -117,6 +114,7 @@ public partial class ForgotUserName : ContentPage
                     }
                     else if (result.Equals("-3"))
                     {
+                        showUserNotReterivedMessage = false;
                         await ServiceHelper.GetService<IAlertService>().ShowAlertAsync(AppResources.MyStop, AppResources.PasswordCantReleased, AppResources.OK);
                     }
                     else if (response.ReasonPhrase != null && response.ReasonPhrase.Contains("Unable to connect/apply"))
@@ -126,18 +124,19 @@ public partial class ForgotUserName : ContentPage
                     }
 
                 }
-                else
-                {
+            }
+            else
+            {
                     // Try again with the district's service URL
                     if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
                     {
                         // The client record is looked up by the app serial number, and its service
                         // URL replaces the stored API URL before the single retry.
                         string _strURL = "ClientListAdmin/getclientbyserialnumber/" + AppSettings.Serial;
-                        HttpResponseMessage response_district_data = MyStopHttpClient.Azure.GetAsync(_strURL).Result;
+                        HttpResponseMessage response_district_data = await MyStopHttpClient.Azure.GetAsync(_strURL);
                         if (response_district_data.IsSuccessStatusCode)
                         {
-                            Client clientItem = JsonConvert.DeserializeObject<Client>(response_district_data.Content.ReadAsStringAsync().Result);
+                            Client clientItem = JsonConvert.DeserializeObject<Client>(await response_district_data.Content.ReadAsStringAsync());
                             if (clientItem != null)
                             {
                                 AppSettings.IsSchoolDistrictFound = true;
@@ -165,7 +164,6 @@ public partial class ForgotUserName : ContentPage
                             }
                         }
                     }
-                }
             }
 
             if (showUserNotReterivedMessage)
@@ -176,6 +174,8 @@ public partial class ForgotUserName : ContentPage
         catch (Exception ex)
         {
             Sentry.SentrySdk.CaptureException(ex);
+            BusyIndicator.Hide();
+            await ServiceHelper.GetService<IAlertService>().ShowAlertAsync(AppResources.MyStop, "Username could not be retrieved based on the information provided. Please contact your school district.", AppResources.OK);
 		}
     }
     #endregion Buttons

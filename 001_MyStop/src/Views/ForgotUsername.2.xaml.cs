@@ -45,6 +45,12 @@ namespace MyStop.views
         /// <summary>
         /// Clears the district-found flag on every way off this page, not only through Cancel.
         /// </summary>
+        protected override void OnAppearing()
+        {
+            AppSettings.IsSchoolDistrictFound = true;
+            base.OnAppearing();
+        }
+
         protected override void OnDisappearing()
         {
             AppSettings.IsSchoolDistrictFound = false;
@@ -247,7 +253,7 @@ namespace MyStop.views
                             {
                                 var strUri = "ClientListAdmin/getclientbyserialnumber/" + AppSettings.Serial;
                                 HttpResponseMessage response = new HttpResponseMessage();
-                                response = WebServices.MyStopHttpClient.Azure.GetAsync(strUri).Result;
+                                response = await WebServices.MyStopHttpClient.Azure.GetAsync(strUri);
 
                                 // If the lookup fails, the overlay is dismissed directly here;
                                 // this code already runs on the main thread.
@@ -260,7 +266,7 @@ namespace MyStop.views
                                 }
                                 else
                                 {
-                                    var result = response.Content.ReadAsStringAsync().Result;
+                                    var result = await response.Content.ReadAsStringAsync();
                                     Client item = Newtonsoft.Json.JsonConvert.DeserializeObject<Client>(result);
                                     if (item != null)
                                     {

@@ -57,7 +57,7 @@ namespace MyStop.views
             ErrorMessage = message;
             if (string.IsNullOrEmpty(message))
             {
-                ErrorMessage = App.user.ErrorMessage;
+                ErrorMessage = App.user?.ErrorMessage;
             }
             if (App.user != null)
             {
@@ -73,6 +73,7 @@ namespace MyStop.views
                 Padding = new Thickness(10, 0, 10, 5);
             }
             SetPortraitView(playout);
+            SetLandscapeView(llayout);
         }
         #endregion
 
@@ -84,6 +85,8 @@ namespace MyStop.views
         {
             if (_contactVm != null)
             {
+                playout.Children.Remove(_distContactInfoP);
+                llayout.Children.Remove(_distContactInfoL);
                 if (IsPortrait(this))
                 {
                     // portrait view
@@ -160,6 +163,8 @@ namespace MyStop.views
             {
                 return;
             }
+            playout.Children.Remove(_forgotPswdBtnP);
+            llayout.Children.Remove(_forgotPswdBtnL);
             if (IsPortrait(this))
             {
                 // portrait view
@@ -768,6 +773,7 @@ namespace MyStop.views
                         hud.Dismiss();
                     }
                     await DisplayAlert("My Stop", "Unable to connect with the service", "Ok");
+                    return;
                 }
 
                 if (App.user.IsLoggedIn == false)
@@ -815,6 +821,7 @@ namespace MyStop.views
                 {
                     hud.Dismiss();
                 }
+                await DisplayAlert("My Stop", ex.Message, "Ok");
             }
         }
 
@@ -840,13 +847,13 @@ namespace MyStop.views
             {
                 if (sviewP != null)
                 {
-                    sviewP.Content = this.portraitView();
+                    sviewP.Content = IsPortrait(this) ? this.portraitView() : this.landscapeView();
                     Content = sviewP;
                 }
             }
             else
             {
-                Content = portraitView();
+                Content = IsPortrait(this) ? portraitView() : landscapeView();
             }
         }
     }

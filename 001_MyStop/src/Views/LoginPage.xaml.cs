@@ -159,12 +159,12 @@ public partial class LoginPage : ContentPage
             }
 
 
-            // A null user passes this check, so the null case is handled further down.
-            if (App.user?.IsLoggedIn == false)
+            // A missing user counts as a failed login too.
+            if (App.user?.IsLoggedIn != true)
             {
                 BusyIndicator.Hide();
                 //display error message
-                await ServiceHelper.GetService<IAlertService>().ShowAlertAsync(AppResources.MyStop, App.user.ErrorMessage, AppResources.OK);
+                await ServiceHelper.GetService<IAlertService>().ShowAlertAsync(AppResources.MyStop, App.user?.ErrorMessage, AppResources.OK);
                 return;
             }
 

@@ -139,9 +139,9 @@ public partial class MapPage : ContentPage
                 if (dataCTS == null)
                 {
                     dataCTS = new CancellationTokenSource();
-                    // This await completes only when the refresh loop ends, so the statements
-                    // below run after that.
-                    await BackgroundDataRefresh();
+                    // The refresh loop runs on its own until the page disappears, so the
+                    // statements below run now.
+                    _ = BackgroundDataRefresh();
                 }
                 else
                 {
@@ -235,6 +235,7 @@ public partial class MapPage : ContentPage
 
         // A new student starts at the default 500 m zoom.
         oldDistance = Distance.FromMeters(defaultMapScalingMeters);
+        Globals.ResetMapScale = oldDistance;
 
         await GetLatestBusData();
 
@@ -353,7 +354,7 @@ public partial class MapPage : ContentPage
                         // serial supplies the current service URL.
                         string seqJsonURL = "ClientListAdmin/getclientbyserialnumber/" + AppSettings.Serial;
 
-                        HttpResponseMessage response = MyStopHttpClient.Azure.GetAsync(seqJsonURL).Result;
+                        HttpResponseMessage response = await MyStopHttpClient.Azure.GetAsync(seqJsonURL);
                         if (!response.IsSuccessStatusCode)
                         {
                             BusyIndicator.Hide();
@@ -363,7 +364,7 @@ public partial class MapPage : ContentPage
                         }
                         else
                         {
-                            Client? client = JsonConvert.DeserializeObject<Client>(response.Content.ReadAsStringAsync().Result);
+                            Client? client = JsonConvert.DeserializeObject<Client>(await response.Content.ReadAsStringAsync());
                             if (client != null)
                             {
                                 AppSettings.IsSchoolDistrictFound = true;
@@ -702,6 +703,8 @@ public partial class MapPage : ContentPage
             dataCTS.Cancel();
             dataCTS = null;
         }
+        // Ends the refresh loop; the next OnNavigatedTo starts a new one.
+        refreshTimer?.Dispose();
 
         base.OnDisappearing();
     }
@@ -827,8 +830,8 @@ public partial class MapPage : ContentPage
         catch (Exception e)
         {
             SentrySdk.CaptureException(e);
-            // An exception becomes a response whose reason phrase is the exception message.
-            HttpResponseMessage result = new HttpResponseMessage();
+            // An exception becomes a failed response whose reason phrase is the exception message.
+            HttpResponseMessage result = new HttpResponseMessage(HttpStatusCode.ExpectationFailed);
             _isRecentBusDataResultUnauth = true;
 
             result.ReasonPhrase = e.Message;
@@ -896,6 +899,7 @@ public partial class MapPage : ContentPage
     {
         if (App.user?.Students != null && App.user.Students.Any() && App.CurrentApp.CurrentSelectedStudent != null)
         {
+            var shownPicker = pickerStudent;
             pickerStudent = new()
             {
                 Title = "Select Student",
@@ -911,6 +915,7 @@ public partial class MapPage : ContentPage
                     PickerStudent_SelectedIndexChanged(sender, e);
                 }
             };
+            mapGrid.Children[mapGrid.Children.IndexOf(shownPicker)] = pickerStudent;
 
             FillStudentList();
             SelectedStudent = App.CurrentApp.CurrentSelectedStudent;
@@ -1269,9 +1274,7 @@ public partial class MapPage : ContentPage
 
                 if (_UISchedArrivalTime)
                 {
-                    // This compares against string.Empty, so a null shift still takes the shifted
-                    // wording.
-                    if (_routeData.ScheduledBusStopTimeWithRouteShift != string.Empty)
+                    if (!string.IsNullOrEmpty(_routeData.ScheduledBusStopTimeWithRouteShift))
                     {
                         lblFooterText2.Text = "Estimated Time of Arrival: " + _routeData?.ScheduledBusStopTimeWithRouteShift + " " + _routeData?.ScheduledBusStopTimeWithRouteShiftReason + " (per schedule). ";
                     }
@@ -1410,12 +1413,9 @@ public partial class MapPage : ContentPage
                         {
                             try
                             {
-                                // Only the value "1" changes a display flag. Any other non-empty
-                                // value leaves the flag as it already was.
-                                if (uiRouteLines == "1")
-                                {
-                                    _showRouteLines = true;
-                                }
+                                // The value "1" turns a display flag on and any other non-empty
+                                // value turns it off.
+                                _showRouteLines = uiRouteLines == "1";
                             }
                             catch (Exception ex)
                             {
@@ -1430,10 +1430,7 @@ public partial class MapPage : ContentPage
                         {
                             try
                             {
-                                if (uiNotRunning == "1")
-                                {
-                                    _UIVehNotRunningMsg = true;
-                                }
+                                _UIVehNotRunningMsg = uiNotRunning == "1";
                             }
                             catch (Exception ex)
                             {
@@ -1448,10 +1445,7 @@ public partial class MapPage : ContentPage
                         {
                             try
                             {
-                                if (uiBusLocation == "1")
-                                {
-                                    _UIBusLocation = true;
-                                }
+                                _UIBusLocation = uiBusLocation == "1";
                             }
                             catch (Exception ex)
                             {
@@ -1466,10 +1460,7 @@ public partial class MapPage : ContentPage
                         {
                             try
                             {
-                                if (uiSchedEstTime == "1")
-                                {
-                                    _UISchedArrivalTime = true;
-                                }
+                                _UISchedArrivalTime = uiSchedEstTime == "1";
                             }
                             catch (Exception ex)
                             {
@@ -1484,10 +1475,7 @@ public partial class MapPage : ContentPage
                         {
                             try
                             {
-                                if (uiEstOnTime == "1")
-                                {
-                                    _UIEstOnTimeStatus = true;
-                                }
+                                _UIEstOnTimeStatus = uiEstOnTime == "1";
                             }
                             catch (Exception ex)
                             {
@@ -1674,7 +1662,7 @@ public partial class MapPage : ContentPage
 
     private void FindClosestRouteLineForBusStop()
     {
-        if (_routeData?.MapLines == null || newStopLocation == null)
+        if (_routeData?.MapLines == null || _routeData.MapLines.Count == 0 || newStopLocation == null)
         {
             return;
         }
@@ -1974,7 +1962,7 @@ public partial class MapPage : ContentPage
 
                 if (_UISchedArrivalTime)
                 {
-                    if (_routeData.ScheduledBusStopTimeWithRouteShift != string.Empty)
+                    if (!string.IsNullOrEmpty(_routeData.ScheduledBusStopTimeWithRouteShift))
                     {
                         scheduledETA = "Estimated Time of Arrival: " + _routeData?.ScheduledBusStopTimeWithRouteShift + " (per schedule) " + _routeData?.ScheduledBusStopTimeWithRouteShiftReason + ". ";
                     }
@@ -2061,7 +2049,7 @@ public partial class MapPage : ContentPage
                 {
                     var adjustSchedArrivalTime = new DateTime();
 
-                    if (_routeData.ScheduledBusStopTimeWithRouteShift != string.Empty)
+                    if (!string.IsNullOrEmpty(_routeData.ScheduledBusStopTimeWithRouteShift))
                     {
                         if (_routeData.DtSchedBusStopTimeWithRouteShift.HasValue)
                         {
@@ -2166,7 +2154,7 @@ public partial class MapPage : ContentPage
             return;
         }
 
-        if (_routeData?.MapLines == null)
+        if (_routeData?.MapLines == null || _routeData.MapLines.Count == 0)
         {
             return;
         }
@@ -2404,7 +2392,7 @@ public partial class MapPage : ContentPage
 
             if (_UISchedArrivalTime)
             {
-                if (_routeData.ScheduledBusStopTimeWithRouteShift != string.Empty)
+                if (!string.IsNullOrEmpty(_routeData.ScheduledBusStopTimeWithRouteShift))
                 {
                     scheduledETA = "Estimated Time of Arrival: " + _routeData?.ScheduledBusStopTimeWithRouteShift + " (per schedule) " + _routeData?.ScheduledBusStopTimeWithRouteShiftReason + ". ";
                 }
@@ -2439,7 +2427,7 @@ public partial class MapPage : ContentPage
                     {
                         totalTime = 0;
                         count = 0;
-                        timeOffTemp = GetPartialTimeOfSegment(latitude, longitude, currentVehicleRoutePoint, true);
+                        timeOffTemp = GetPartialTimeOfSegment(useBusData.Latitude, useBusData.Longitude, currentVehicleRoutePoint, true);
                         totalTime += timeOffTemp;
                     }
 
@@ -2481,7 +2469,7 @@ public partial class MapPage : ContentPage
 
                     var adjustSchedArrivalTime = new DateTime();
 
-                    if (_routeData.ScheduledBusStopTimeWithRouteShift != string.Empty)
+                    if (!string.IsNullOrEmpty(_routeData.ScheduledBusStopTimeWithRouteShift))
                     {
                         if (_routeData.DtSchedBusStopTimeWithRouteShift.HasValue)
                         {
@@ -2608,7 +2596,7 @@ public partial class MapPage : ContentPage
             double distanceTotal = mapHelper.DistanceBetweenSPoints(point1, point2);
             // Example: a 200 m segment with TimeOffset 60 s and a projected point 50 m before
             // point2, forward, gives 50 / 200 * 60 = 15 s.
-            return distanceTravelled / distanceTotal * closestRouteLineToVehicle.TimeOffset;
+            return distanceTotal > 0 ? distanceTravelled / distanceTotal * closestRouteLineToVehicle.TimeOffset : 0;
         }
 
         return 0;

@@ -168,8 +168,8 @@ namespace MyStop.views
                         }
                         else
                         {
-                            // Retried once after the new login. If the retry fails, no alert is
-                            // shown and the hud is not dismissed on this path.
+                            // Retried once after the new login. If the retry fails, the hud is
+                            // dismissed and the reason shown.
                             ret = await dataHelper.GetLatestScans();
                             if(ret.IsSuccessStatusCode)
                             {
@@ -182,6 +182,15 @@ namespace MyStop.views
                                     list.ItemTemplate = cellDataTemplate;
                                     if (hud != null)
                                         hud.Dismiss();
+                                });
+                            }
+                            else
+                            {
+                                Device.BeginInvokeOnMainThread(async () =>
+                                {
+                                    if (hud != null)
+                                        hud.Dismiss();
+                                    await DisplayAlert("My Stop", ret.ReasonPhrase, "Ok");
                                 });
                             }
                         }

@@ -39,9 +39,10 @@ namespace MyStop.views
 			var layout = new RelativeLayout();
 
 			SetPortraitView(layout, this._ilm);
+			SetLandscapeView(new RelativeLayout(), this._ilm);
 		
 			// Get the Window's Width and Height changes
-			SizeChanged += (sender, e) => Content = portraitView();
+			SizeChanged += (sender, e) => Content = IsPortrait(this) ? portraitView() : landscapeView();
 		}
 
 		int tapCount = 0;

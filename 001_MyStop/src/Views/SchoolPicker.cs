@@ -243,7 +243,7 @@ namespace MyStop.views
                     {
                         // For these exception types the inner exception's message is logged in
                         // place of the generic text.
-                        reasonPhrase = ex.InnerException.Message;
+                        reasonPhrase = ex.InnerException?.Message ?? string.Empty;
                     }
                     var dataLine1 = "ACCOUNT: " + client.Account + Environment.NewLine;
                     dataLine1 += "RESULT: FAIL" + Environment.NewLine;

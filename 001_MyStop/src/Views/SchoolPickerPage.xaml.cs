@@ -234,6 +234,7 @@ public partial class SchoolPickerPage : ContentPage, IRecipient<CheckLocationMes
 		catch (Exception ex)
 		{
 			SentrySdk.CaptureException(ex);
+			BusyIndicator.Hide();
 		}
 	}
 
@@ -313,6 +314,7 @@ public partial class SchoolPickerPage : ContentPage, IRecipient<CheckLocationMes
 			catch (Exception ex)
 			{
 				SentrySdk.CaptureException(ex);
+				BusyIndicator.Hide();
 
 				var errorReason = "Unable to connect";
 				if (ex is WebException || ex is HttpRequestException)

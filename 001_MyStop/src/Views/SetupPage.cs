@@ -273,9 +273,8 @@ namespace MyStop.views
                         isNotifEnabled.IsVisible = false;
                     }
                     versionLabel.Text = "Srv Version: " + AppSettings.ServiceVersion;
-                    // appLbl is dereferenced here without the null check that the constructor
-                    // uses.
-                    appVersionLabel.Text = "App Version: " + GetAppVersion(appLbl.AppVersionCode, appLbl.AppVersionName);
+                    // appLbl gets the same null check that the constructor uses.
+                    appVersionLabel.Text = "App Version: " + (appLbl != null ? GetAppVersion(appLbl.AppVersionCode, appLbl.AppVersionName) : "");
                     // Marks that setup data has been loaded for the rest of the app.
                     App.current.IsSetupLoaded = true;
                     hud?.Dismiss();
@@ -375,6 +374,14 @@ namespace MyStop.views
                             }
                         }
                     }
+                    else
+                    {
+                        Device.BeginInvokeOnMainThread(async () =>
+                        {
+                            hud?.Dismiss();
+                            await DisplayAlert("My Stop", AppStrings.NoNetworkConnection, "Ok");
+                        });
+                    }
                 }
                 else if (ret.StatusCode == System.Net.HttpStatusCode.Unauthorized)
                 {
@@ -417,7 +424,7 @@ namespace MyStop.views
                                 isNotifEnabled.IsVisible = false;
                             }
                             versionLabel.Text = "Srv Version: " + AppSettings.ServiceVersion;
-                            appVersionLabel.Text = "App Version: " + GetAppVersion(appLbl.AppVersionCode, appLbl.AppVersionName);
+                            appVersionLabel.Text = "App Version: " + (appLbl != null ? GetAppVersion(appLbl.AppVersionCode, appLbl.AppVersionName) : "");
                             App.current.IsSetupLoaded = true;
                             hud?.Dismiss();
                         });

@@ -127,7 +127,12 @@ namespace MyStop.Views
                             App.user.IsLoggedIn = true;
                         }
                         BusyIndicator.Show(BusyIndicator.SetupData);
-                        await dataHelper.GetLatestSetupData();
+                        if ((await dataHelper.GetLatestSetupData()).StatusCode == System.Net.HttpStatusCode.OK)
+                        {
+                            SetNotificationContols();
+                            DisplayVersionInfo();
+                            App.CurrentApp.IsSetupLoaded = true;
+                        }
                         BusyIndicator.Hide();
                     }
                     else
@@ -178,6 +183,7 @@ namespace MyStop.Views
             catch (Exception ex)
             {
                 SentrySdk.CaptureException(ex);
+                BusyIndicator.Hide();
             }
         }
 
@@ -270,6 +276,7 @@ namespace MyStop.Views
             catch (Exception ex)
             {
                 SentrySdk.CaptureException(ex);
+                BusyIndicator.Hide();
                 // set response manually
                 var response = 
                     new HttpResponseMessage() { ReasonPhrase = "Unable to save the notification settings." };

@@ -370,17 +370,13 @@ namespace MyStop.Droid.Renderers
                         var preferences = App.user.ParentRecord.Preferences;
 
                         var val = preferences.MSRoutesEnabled;
-                        // Each display flag is only ever switched on here, never off. A flag set
-                        // by an earlier student stays set if the new preference is empty or not
-                        // "1".
+                        // Each display flag is switched on by "1" and off by any other value. A
+                        // flag set by an earlier student stays set if the new preference is empty.
                         if (!string.IsNullOrEmpty(val))
                         {
                             try
                             {
-                                if (val == "1")
-                                {
-                                    _showRouteLines = true;
-                                }
+                                _showRouteLines = val == "1";
                             }
                             catch (Exception e)
                             {
@@ -393,10 +389,7 @@ namespace MyStop.Droid.Renderers
                         {
                             try
                             {
-                                if (val == "1")
-                                {
-                                    _UIVehNotRunningMsg = true;
-                                }
+                                _UIVehNotRunningMsg = val == "1";
                             }
                             catch (Exception e)
                             {
@@ -409,10 +402,7 @@ namespace MyStop.Droid.Renderers
                         {
                             try
                             {
-                                if (val == "1")
-                                {
-                                    _UIBusLocation = true;
-                                }
+                                _UIBusLocation = val == "1";
                             }
                             catch (Exception e)
                             {
@@ -427,10 +417,7 @@ namespace MyStop.Droid.Renderers
                         {
                             try
                             {
-                                if (val == "1")
-                                {
-                                    _UISchedArrivalTime = true;
-                                }
+                                _UISchedArrivalTime = val == "1";
                             }
                             catch (Exception e)
                             {
@@ -443,10 +430,7 @@ namespace MyStop.Droid.Renderers
                         {
                             try
                             {
-                                if (val == "1")
-                                {
-                                    _UIEstOnTimeStatus = true;
-                                }
+                                _UIEstOnTimeStatus = val == "1";
                             }
                             catch (Exception e)
                             {
@@ -579,6 +563,7 @@ namespace MyStop.Droid.Renderers
             }
             catch (Exception exception)
             {
+                MessagingCenter.Send(new CustomMapPage(), "mapchangedone");
             }
         }
 
@@ -710,6 +695,7 @@ namespace MyStop.Droid.Renderers
             }
             catch (Exception exception)
             {
+                MessagingCenter.Send(new CustomMapPage(), "mapchangedone");
             }
         }
 
@@ -1549,9 +1535,8 @@ namespace MyStop.Droid.Renderers
                 }
 
                 double dist2 = mapHelper.DistanceBetweenSPoints(A, B);
-                // A segment whose two ends coincide makes dist2 zero. The division then yields NaN
-                // or infinity, which flows into the ETA seconds.
-                double percentage = dist1 / dist2;
+                // A segment whose two ends coincide has no share of its time.
+                double percentage = dist2 > 0 ? dist1 / dist2 : 0;
 
                 // The result is in the same unit as TimeOffset. The ETA code adds it as seconds.
                 return (percentage) * closestRouteLineToVehicle.TimeOffset;
