@@ -10,7 +10,6 @@ namespace MyStop;
 
 public partial class AppShell
 {
-    // 1. PRIVATE FIELDS (Pure Code)
     private Color PrimaryColor = Color.FromArgb("#FF40528f");
     /// <summary>
     /// Fallback colours used when the resource dictionary lacks "Primary" or "Gray600"; the
@@ -22,7 +21,6 @@ public partial class AppShell
     {
         InitializeComponent();
 
-        // Safe Resource Fetching
         if (Resources.TryGetValue("Primary", out var primary))
         {
             PrimaryColor = (Color)primary;
@@ -33,14 +31,12 @@ public partial class AppShell
             UnSelectedColor = (Color)gray;
         }
 
-        // Messaging Logic
         if (Globals.MessagingInfo is { OpcEnabled: true })
         {
             shMessage.IsVisible = true;
         }
     }
 
-    // 2. HELPER METHODS
     private void RedrawTabs()
     {
         // Only iOS gets its icons rebuilt; other platforms keep the colours set in XAML.
@@ -63,7 +59,6 @@ public partial class AppShell
         }
     }
 
-    // 3. LIFECYCLE METHODS
     protected override void OnNavigated(ShellNavigatedEventArgs args)
     {
         // Recolouring only on section changes keeps other navigations from rebuilding every icon.
@@ -82,7 +77,6 @@ public partial class AppShell
         await Shell.Current.GoToAsync("//UserTabs/Map");
     }
 
-    // 4. PAGE-SPECIFIC EVENT HANDLERS
     private async void UserTabs_Appearing(object? sender, EventArgs e)
     {
         // Offline, the previous MessagingInfo stays in place, so the tab can still appear from
