@@ -215,12 +215,12 @@ namespace MyStop.Views
         {
             if (App.user != null)
             {
-                if (App.user.Notifications.Any(o => o.NotificationTypeCode == 3)) // delaybus
+                if (App.user.Notifications.Any(o => o.NotificationTypeCode == (int)PushNotification.NotificationType.BusDelayed))
                 {
-                    // Only an existing entry for type 3 is updated. The save below still runs even
+                    // Only an existing delayed-bus entry is updated. The save below still runs even
                     // when there is no such entry or no user, and it sends whatever list exists,
                     // which may be empty.
-                    App.user.Notifications.First(o => o.NotificationTypeCode == 3).Value = swtDelayedBus.IsToggled;
+                    App.user.Notifications.First(o => o.NotificationTypeCode == (int)PushNotification.NotificationType.BusDelayed).Value = swtDelayedBus.IsToggled;
                 }
             }
             SaveNotificationSubscription();
@@ -230,9 +230,9 @@ namespace MyStop.Views
         {
             if (App.user != null)
             {
-                if (App.user.Notifications.Any(o => o.NotificationTypeCode == 1)) // student scan
+                if (App.user.Notifications.Any(o => o.NotificationTypeCode == (int)PushNotification.NotificationType.StudentScan))
                 {
-                    App.user.Notifications.First(o => o.NotificationTypeCode == 1).Value = swtStudentScan.IsToggled;
+                    App.user.Notifications.First(o => o.NotificationTypeCode == (int)PushNotification.NotificationType.StudentScan).Value = swtStudentScan.IsToggled;
                 }
             }
 
@@ -277,10 +277,7 @@ namespace MyStop.Views
             {
                 SentrySdk.CaptureException(ex);
                 BusyIndicator.Hide();
-                // set response manually
-                var response = 
-                    new HttpResponseMessage() { ReasonPhrase = "Unable to save the notification settings." };
-                WeakReferenceMessenger.Default.Send(new ErrorSaving(response.ReasonPhrase));
+                WeakReferenceMessenger.Default.Send(new ErrorSaving("Unable to save the notification settings."));
             }
         }
 
@@ -336,7 +333,7 @@ namespace MyStop.Views
             }
             else
             {
-                if (App.user.Notifications.Any(o => o.NotificationTypeCode == 1))
+                if (App.user.Notifications.Any(o => o.NotificationTypeCode == (int)PushNotification.NotificationType.StudentScan))
                 {
                     lblStudentScan.IsVisible = true;
                     swtStudentScan.IsVisible = true;
@@ -344,14 +341,14 @@ namespace MyStop.Views
                     // Setting IsToggled here raises the Toggled handler only when the value
                     // changes, and that handler saves the subscription to the server. Reloading
                     // settings can therefore send a save request.
-                    swtStudentScan.IsToggled = App.user.Notifications.First(o => o.NotificationTypeCode == 1).Value;
+                    swtStudentScan.IsToggled = App.user.Notifications.First(o => o.NotificationTypeCode == (int)PushNotification.NotificationType.StudentScan).Value;
                 }
-                if (App.user.Notifications.Any(o => o.NotificationTypeCode == 3))
+                if (App.user.Notifications.Any(o => o.NotificationTypeCode == (int)PushNotification.NotificationType.BusDelayed))
                 {
                     lblDelayedBus.IsVisible = true;
                     swtDelayedBus.IsVisible = true;
                     border1.IsVisible = true;
-                    swtDelayedBus.IsToggled = App.user.Notifications.First(o => o.NotificationTypeCode == 3).Value;
+                    swtDelayedBus.IsToggled = App.user.Notifications.First(o => o.NotificationTypeCode == (int)PushNotification.NotificationType.BusDelayed).Value;
                 }
 
                 lblNotificationNotEnabled.IsVisible = false;
