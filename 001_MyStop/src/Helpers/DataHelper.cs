@@ -65,7 +65,6 @@ namespace MyStop.Helpers
                                 App.CurrentApp.LastRefreshDate = DateTime.Now.Date;
                                 App.user.ParentRecord.Students = userdata.Students;
 
-                                var student = new Student();
                                 Student.ManageStudents(userdata, App.user);
 
                                 var pushNotification = new PushNotification();
@@ -79,8 +78,6 @@ namespace MyStop.Helpers
                     {
                         if (App.user != null)
                         {
-                            ParentRecord userError = MyStopHttpClient.Current.GetClientError<ParentRecord>(response);
-
                             if (response.StatusCode == HttpStatusCode.ServiceUnavailable)
                             {
                                 App.user.ErrorMessage = response?.ReasonPhrase != null ? response.ReasonPhrase : "Something went wrong! Please try again later.";
@@ -127,7 +124,6 @@ namespace MyStop.Helpers
                                 App.CurrentApp.LastRefreshDate = DateTime.Now.Date;
                                 App.user.ParentRecord.Students = userdata.Students;
 
-                                var student = new Student();
                                 Student.ManageStudents(userdata, App.user);
 
                                 var pushNotification = new PushNotification();
@@ -141,8 +137,6 @@ namespace MyStop.Helpers
                     {
                         if (App.user != null && App.CurrentApp != null)
                         {
-                            ParentRecord userError = MyStopHttpClient.Current.GetClientError<ParentRecord>(response);
-
                             if (response.StatusCode == HttpStatusCode.ServiceUnavailable)
                             {
                                 App.user.ErrorMessage = response?.ReasonPhrase != null ? response.ReasonPhrase : string.Empty;
@@ -460,8 +454,6 @@ namespace MyStop.Helpers
             {
                 if (App.user != null)
                 {
-                    var dataHelper = ServiceHelper.GetService<IDataHelper>();
-
                     List<StudentRecord> stuList = new();
 
                     if (App.user.ParentRecord != null && App.user.ParentRecord.Students != null)
@@ -878,7 +870,6 @@ namespace MyStop.Helpers
                         AppSettings.ServiceVersion = userdata.Preferences != null ? userdata.Preferences.ServiceVersion : string.Empty;
                         App.user.ParentRecord.Students = userdata.Students;
 
-                        var student = new Student();
                         Student.ManageStudents(userdata, App.user);
 
                         var pushNotification = new PushNotification();
@@ -940,7 +931,6 @@ namespace MyStop.Helpers
                     AppSettings.ServiceVersion = userdata.Preferences != null ? userdata.Preferences.ServiceVersion : string.Empty;
                     App.user.ParentRecord.Students = userdata.Students;
 
-                    var student = new Student();
                     Student.ManageStudents(userdata, App.user);
 
                     var pushNotification = new PushNotification();
@@ -1097,7 +1087,6 @@ namespace MyStop.Helpers
                                 App.user.ParentRecord.SelectedStudentID = userdata.SelectedStudentID;
                             }
 
-                            var student = new Student();
                             Student.ManageStudents(userdata, App.user);
 
                             var pushNotification = new PushNotification();

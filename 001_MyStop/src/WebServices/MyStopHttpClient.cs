@@ -77,11 +77,10 @@ namespace MyStop.Services
 
         public HttpContent MakeHttpContent(object data)
         {
-            {//Serializes objects to json strings and formats the HttpContet  Content-Type set to "application/json" 
+            //Serializes objects to json strings and formats the HttpContent  Content-Type set to "application/json" 
             string jsonData = JsonConvert.SerializeObject(data);
             var content = new StringContent(jsonData, Encoding.UTF8, "application/json");
             return content;
-        }
         }
 
         public Task<HttpResponseMessage> PostJsonAsync(string requestUri, object obj)
