@@ -9,7 +9,6 @@ using MyStop.Resources.dic;
 using MyStop.Services;
 using Newtonsoft.Json;
 using Sentry;
-using System.Collections.ObjectModel;
 using System.Net;
 using System.Timers;
 using Location = Microsoft.Maui.Devices.Sensors.Location;
@@ -167,20 +166,20 @@ public partial class MapPage : ContentPage
         }
     }
 
-    private async Task<bool> GetLatestBusData(bool forceExcludeFeatchVehicleDataError = false)
+    private async Task<bool> GetLatestBusData(bool forceExcludeFetchVehicleDataError = false)
     {
-        HttpResponseMessage? reponseBusData = new HttpResponseMessage();
+        HttpResponseMessage? responseBusData = new HttpResponseMessage();
 
         if (App.CurrentApp.CurrentSelectedStudent != null)
         {
             if (!string.IsNullOrEmpty(App.CurrentApp.CurrentSelectedStudent.VehicleId))
             {
-                reponseBusData = await GetRecentBusData(App.CurrentApp.CurrentSelectedStudent.VehicleId);
+                responseBusData = await GetRecentBusData(App.CurrentApp.CurrentSelectedStudent.VehicleId);
             }
 
             // A new HttpResponseMessage defaults to 200 OK. When the student has no vehicle id, no
             // request is made and the success branch runs on that empty response.
-            if (!reponseBusData.IsSuccessStatusCode)
+            if (!responseBusData.IsSuccessStatusCode)
             {
                 // Any failed status sets this flag, not only 401. FetchVehicleDataError checks it
                 // before retrying after a re-login or a server move.
@@ -188,18 +187,18 @@ public partial class MapPage : ContentPage
 
                 // Retries pass true, so a failure during a retry is not sent back into
                 // FetchVehicleDataError again.
-                if (!forceExcludeFeatchVehicleDataError)
+                if (!forceExcludeFetchVehicleDataError)
                 {
-                    FetchVehicleDataError(reponseBusData);
+                    FetchVehicleDataError(responseBusData);
                 }
             }
             else
             {
                 _isRecentBusDataResultUnauth = false;
 
-                if (reponseBusData != null)
+                if (responseBusData != null)
                 {
-                    BusDatas? busDatas = await MyStopHttpClient.Current.GetClientData<BusDatas>(reponseBusData);
+                    BusDatas? busDatas = await MyStopHttpClient.Current.GetClientData<BusDatas>(responseBusData);
                     if (busDatas != null)
                     {
                         App.CurrentApp.BusData = busDatas.BusData;
@@ -610,16 +609,13 @@ public partial class MapPage : ContentPage
 
                 if (sRecord != null && sRecord.MatchedBusData != null)
                 {
-                    BusData bData = sRecord.MatchedBusData;
                     // Reverse-geocodes the bus position into a street for the footer text. The
                     // page token cancels it.
-                    string aVehicleLocation = await mapHelper.GetCurrentLocationAsync(new Location
+                    sRecord.MatchedBusData.ClosestStreet = await mapHelper.GetCurrentLocationAsync(new Location
                     {
                         Latitude = sRecord.MatchedBusData.Latitude,
                         Longitude = sRecord.MatchedBusData.Longitude
                     }, token);
-
-                    bData.ClosestStreet = aVehicleLocation;
 
                     OnVehicleDataChanged();
                 }
@@ -943,8 +939,7 @@ public partial class MapPage : ContentPage
             pickerStudent.ItemDisplayBinding = new Binding("FullName");
             pickerStudent.Title = "Select Student";
 
-            ObservableCollection<Student> students = App.user.Students;
-            pickerStudent.ItemsSource = students;
+            pickerStudent.ItemsSource = App.user.Students;
             return;
         }
 
@@ -1119,13 +1114,13 @@ public partial class MapPage : ContentPage
         // Rounds the heading to the nearest multiple of 15 to pick an icon. 52 has a remainder of
         // 7, so it rounds down to 45. 53 has a remainder of 8, so it rounds up to 60. 358 rounds
         // up to 360, which maps to "bus0".
-        double image = GetRoundUpBearing(busData.HeadingDegrees);
+        double roundedBearing = GetRoundUpBearing(busData.HeadingDegrees);
 
         if (busData.IsActive)
         {
             if (position != null && _UIBusLocation)
             {
-                string annotationImage = GetAnnotationImage(image);
+                string annotationImage = GetAnnotationImage(roundedBearing);
 
                 UpdateVehicleProgressOnMap(position, annotationImage);
             }
@@ -1723,8 +1718,7 @@ public partial class MapPage : ContentPage
 
         // Leaves MapLines in order of distance to the stop. Later code that needs route order
         // re-sorts by Sequence.
-        var ml = _routeData.MapLines?.OrderBy(i => i.DistanceToStop)?.ToList();
-        _routeData.MapLines = ml;
+        _routeData.MapLines = _routeData.MapLines?.OrderBy(i => i.DistanceToStop)?.ToList();
     }
 
     private void RemovePin(Pin? pin)
@@ -1765,12 +1759,12 @@ public partial class MapPage : ContentPage
         myMaps.Pins.Add(stopPin);
     }
 
-    private void RemoveAllPinsFromMap(bool clearPoyList = false)
+    private void RemoveAllPinsFromMap(bool clearPolyList = false)
     {
         RemovePin(stopPin);
         RemovePin(vehiclePin);
 
-        if (clearPoyList)
+        if (clearPolyList)
         {
             myMaps.MapElements.Clear();
 
@@ -1837,19 +1831,18 @@ public partial class MapPage : ContentPage
 
         double latitude = _lastBusData.Latitude;
         double longitude = _lastBusData.Longitude;
-        double heading = _lastBusData.HeadingDegrees;
 
         string newTimeNow = _lastBusData.CurrentServerTime;
-        DateTime timenow3;
+        DateTime serverTimeNow;
 
         try
         {
-            timenow3 = Convert.ToDateTime(newTimeNow);
+            serverTimeNow = Convert.ToDateTime(newTimeNow);
         }
         catch (Exception ex)
         {
             SentrySdk.CaptureException(ex);
-            timenow3 = DateTime.Now;
+            serverTimeNow = DateTime.Now;
         }
 
         for (int i = 0; i < _routeData.MapLines.Count; i++)
@@ -1870,8 +1863,7 @@ public partial class MapPage : ContentPage
             _routeData.MapLines[i].ClosestPoint = closestPoint;
         }
 
-        List<MapLine>? ml = _routeData.MapLines?.OrderBy(i => i.Distance)?.ToList();
-        _routeData.MapLines = ml;
+        _routeData.MapLines = _routeData.MapLines?.OrderBy(i => i.Distance)?.ToList();
 
         MapLine currentVehicleRoutePoint = new MapLine();
 
@@ -1895,9 +1887,6 @@ public partial class MapPage : ContentPage
             if (i == _routeData.MapLines.Count - 1)
             {
                 currentVehicleRoutePoint = _routeData.MapLines[0];
-                var angle = mapHelper.HeadingBetween(_routeData.MapLines[0].Longitude1, _routeData.MapLines[0].Latitude1,
-                    _routeData.MapLines[0].Longitude2, _routeData.MapLines[0].Latitude2);
-
                 break;
             }
         }
@@ -1925,8 +1914,7 @@ public partial class MapPage : ContentPage
 
         // Restores Sequence order, because the ETA walk below depends on route order and not on
         // distance.
-        List<MapLine>? ml2 = _routeData.MapLines?.OrderBy(i => i.Sequence)?.ToList();
-        _routeData.MapLines = ml2;
+        _routeData.MapLines = _routeData.MapLines?.OrderBy(i => i.Sequence)?.ToList();
 
         double distance2 = mapHelper.DistanceBetweenPoints(
             currentVehicleRoutePoint.ClosestPoint?.Y ?? 0,
@@ -1988,7 +1976,6 @@ public partial class MapPage : ContentPage
             }
 
             double totalTime = 0;
-            int count = 0;
 
             if (!isVehicleHeadingToStop)
             {
@@ -2002,7 +1989,6 @@ public partial class MapPage : ContentPage
                     if (_routeData.MapLines[segment] == currentVehicleRoutePoint)
                     {
                         totalTime = 0;
-                        count = 0;
                         // Example: B is current (90 s, one third left, so 30 s), then C (120 s),
                         // then stop segment D (100 s). The loop yields 30 + 120 + 100 = 250 s.
                         // partialTime is then added on top of that.
@@ -2014,8 +2000,6 @@ public partial class MapPage : ContentPage
                     {
                         break;
                     }
-
-                    count++;
                 }
 
                 partialTime = 0;
@@ -2032,7 +2016,7 @@ public partial class MapPage : ContentPage
 
                 try
                 {
-                    // totalTime is in seconds and counts from the device clock, not from timenow3.
+                    // totalTime is in seconds and counts from the device clock, not from serverTimeNow.
                     timeNow = timeNow.AddSeconds(totalTime);
                 }
                 catch (Exception ex)
@@ -2100,8 +2084,6 @@ public partial class MapPage : ContentPage
 
                     var dtDifference = schedArrivalTime - timeNow;
                     var totalMilliseconds = dtDifference.TotalMilliseconds;
-                    var dtSeconds = totalMilliseconds / 1000.0;
-                    var dtMinutes = totalMilliseconds / 1000.0 / 60.0;
                     var roundedDtMinutes = Math.Round(totalMilliseconds / 1000.0 / 60.0);
 
                     // The difference is rounded to whole minutes, with Math.Round rounding halves
@@ -2180,26 +2162,25 @@ public partial class MapPage : ContentPage
         double proximitySegment = _proximityRouteSegment;
         double latitude = useBusData.Latitude;
         double longitude = useBusData.Longitude;
-        double heading = useBusData.HeadingDegrees;
 
         string newTimeNow = _lastBusData.CurrentServerTime;
-        DateTime timenow3;
+        DateTime serverTimeNow;
 
         try
         {
             if (newTimeNow != null)
             {
-                timenow3 = Convert.ToDateTime(newTimeNow);
+                serverTimeNow = Convert.ToDateTime(newTimeNow);
             }
             else
             {
-                timenow3 = DateTime.Now;
+                serverTimeNow = DateTime.Now;
             }
         }
         catch (Exception ex)
         {
             SentrySdk.CaptureException(ex);
-            timenow3 = DateTime.Now;
+            serverTimeNow = DateTime.Now;
         }
 
         // Sorting is skipped when the first line already has Sequence 1.
@@ -2232,8 +2213,7 @@ public partial class MapPage : ContentPage
             _routeData.MapLines[i].RouteSegmentLength = routeSegmentLength;
         }
 
-        List<MapLine>? ml = _routeData.MapLines?.OrderBy(i => i.Distance)?.ToList();
-        _routeData.MapLines = ml;
+        _routeData.MapLines = _routeData.MapLines?.OrderBy(i => i.Distance)?.ToList();
 
         MapLine currentVehicleRoutePoint = new MapLine();
         bool useVehReference = false;
@@ -2269,8 +2249,6 @@ public partial class MapPage : ContentPage
                 if (i == _routeData.MapLines.Count - 1)
                 {
                     currentVehicleRoutePoint = _routeData.MapLines[0];
-                    var angle = mapHelper.HeadingBetween(_routeData.MapLines[0].Longitude1, _routeData.MapLines[0].Latitude1,
-                        _routeData.MapLines[0].Longitude2, _routeData.MapLines[0].Latitude2);
                     break;
                 }
             }
@@ -2282,7 +2260,6 @@ public partial class MapPage : ContentPage
         {
             latitude = _recentBusData[0].Latitude;
             longitude = _recentBusData[0].Longitude;
-            heading = _recentBusData[0].HeadingDegrees;
 
             for (int i = 0; i < _routeData.MapLines.Count; i++)
             {
@@ -2305,8 +2282,7 @@ public partial class MapPage : ContentPage
                 _routeData.MapLines[i].ClosestPoint = closestPoint;
             }
 
-            List<MapLine>? closestLine = _routeData.MapLines?.OrderBy(i => i.Distance)?.ToList();
-            _routeData.MapLines = closestLine;
+            _routeData.MapLines = _routeData.MapLines?.OrderBy(i => i.Distance)?.ToList();
 
             for (int i = 0; i < _routeData.MapLines.Count; i++)
             {
@@ -2330,8 +2306,6 @@ public partial class MapPage : ContentPage
                         if (i == _routeData.MapLines.Count - 1)
                         {
                             closestRouteLineToVehicle = _routeData.MapLines[0];
-                            var angle = mapHelper.HeadingBetween(_routeData.MapLines[0].Longitude1, _routeData.MapLines[0].Latitude1,
-                                _routeData.MapLines[0].Longitude2, _routeData.MapLines[0].Latitude2);
                             break;
                         }
                     }
@@ -2364,8 +2338,7 @@ public partial class MapPage : ContentPage
             }
         }
 
-        List<MapLine>? closest = _routeData.MapLines?.OrderBy(i => i.Sequence)?.ToList();
-        _routeData.MapLines = closest;
+        _routeData.MapLines = _routeData.MapLines?.OrderBy(i => i.Sequence)?.ToList();
 
         // No match for the previous sample means the bus is treated as not running the scheduled
         // route, and only schedule text is shown.
@@ -2415,7 +2388,6 @@ public partial class MapPage : ContentPage
             }
 
             double totalTime = 0;
-            int count = 0;
 
             if (isVehicleHeadingToStop)
             {
@@ -2426,7 +2398,6 @@ public partial class MapPage : ContentPage
                     if (_routeData.MapLines[segment] == currentVehicleRoutePoint)
                     {
                         totalTime = 0;
-                        count = 0;
                         timeOffTemp = GetPartialTimeOfSegment(useBusData.Latitude, useBusData.Longitude, currentVehicleRoutePoint, true);
                         totalTime += timeOffTemp;
                     }
@@ -2435,8 +2406,6 @@ public partial class MapPage : ContentPage
                     {
                         break;
                     }
-
-                    count++;
                 }
 
                 partialTime = 0;
@@ -2514,8 +2483,6 @@ public partial class MapPage : ContentPage
 
                     var dtDifference = schedArrivalTime - timeNow;
                     var totalMilliseconds = dtDifference.TotalMilliseconds;
-                    var dtSeconds = totalMilliseconds / 1000.0;
-                    var dtMinutes = totalMilliseconds / 1000.0 / 60.0;
                     var roundedDtMinutes = Math.Round(totalMilliseconds / 1000.0 / 60.0);
 
                     if (roundedDtMinutes >= -1 && roundedDtMinutes <= 1)
@@ -2577,10 +2544,10 @@ public partial class MapPage : ContentPage
         point2.X = routeLine.Longitude2;
         point2.Y = routeLine.Latitude2;
 
-        var test = mapHelper.GetLatLongDistance(origin, point1, point2, out closestPoint);
+        var distanceFromSegment = mapHelper.GetLatLongDistance(origin, point1, point2, out closestPoint);
 
         // A distance of exactly 0 from the segment returns 0 seconds, not a share of the segment.
-        if (test > 0)
+        if (distanceFromSegment > 0)
         {
             double distanceTravelled;
 
@@ -2622,9 +2589,9 @@ public partial class MapPage : ContentPage
         return bearing - (bearing % 15);
     }
 
-    private string GetAnnotationImage(double busImage)
+    private string GetAnnotationImage(double roundedBearing)
     {
-        int bearing = Convert.ToInt32(busImage);
+        int bearing = Convert.ToInt32(roundedBearing);
         string annotationImage;
 
         switch (bearing)
