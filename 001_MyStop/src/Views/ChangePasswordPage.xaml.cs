@@ -125,10 +125,10 @@ public partial class ChangePasswordPage : ContentPage
 				Regex rgx = new Regex("[&<>'\\\\]");
 
 				char[] strArrNew = entNewPassword.Text.ToCharArray();
-				char[] strArrOld = entConfirmNewPassword.Text.ToCharArray();
+				char[] strArrConfirm = entConfirmNewPassword.Text.ToCharArray();
 
 				var newSpecChars = strArrNew.Where(c => !(char.IsLetterOrDigit(c))).ToList();
-				var oldSpecChars = strArrOld.Where(c => !(char.IsLetterOrDigit(c))).ToList();
+				var confirmSpecChars = strArrConfirm.Where(c => !(char.IsLetterOrDigit(c))).ToList();
 
 				int minLen = 4;
 				int minSplChars = 0;
@@ -158,7 +158,7 @@ public partial class ChangePasswordPage : ContentPage
 
 				if (minSplChars > 0)
 				{
-					if(newSpecChars.Count < minSplChars || oldSpecChars.Count < minSplChars)
+					if(newSpecChars.Count < minSplChars || confirmSpecChars.Count < minSplChars)
 					{
 						await ServiceHelper.GetService<IAlertService>().ShowAlertAsync(AppResources.MyStop, "New password must be at least " + minLen.ToString() + " characters long and should have at least " + minSplChars.ToString() + " special character(s)", AppResources.OK);
 						return;

@@ -220,9 +220,7 @@ public partial class SchoolPickerPage : ContentPage, IRecipient<CheckLocationMes
 					IEnumerable<Client> clients = resultObj.Clients;
 					if (clients != null && clients.Any())
 					{
-						List<Client> list = new List<Client>();
-						list.AddRange(clients.OrderBy((Client i) => i.Account));
-						sortedList = list;
+						sortedList.AddRange(clients.OrderBy((Client i) => i.Account));
 					}
 				}
 			}
