@@ -840,11 +840,9 @@ namespace MyStop.views
                     }
 
                     if (selectedStr != null && selectedStr.MatchedBusData != null) {
-                        BusData bdata = selectedStr.MatchedBusData;
                         // The closest street is looked up from the bus's current coordinates on
                         // every refresh, and the info lines are then notified.
-                        var streetAddress = await mapHelper.GetCurrentLocationAsync(new Position(selectedStr.MatchedBusData.Latitude, selectedStr.MatchedBusData.Longitude), token);
-                        bdata.ClosestStreet = streetAddress;
+                        selectedStr.MatchedBusData.ClosestStreet = await mapHelper.GetCurrentLocationAsync(new Position(selectedStr.MatchedBusData.Latitude, selectedStr.MatchedBusData.Longitude), token);
                         MessagingCenter.Send<CustomMapView>(new CustomMapView(), "onvehicledatachange");
                     }
 

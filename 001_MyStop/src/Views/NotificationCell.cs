@@ -80,9 +80,7 @@ namespace MyStop.views
 
                 var dh = new Helpers.DataHelper();
 
-                HttpResponseMessage response = new HttpResponseMessage();
-                var result = await dh.SaveNotifSettings(listNotif);
-                response = result;
+                HttpResponseMessage response = await dh.SaveNotifSettings(listNotif);
 
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
@@ -111,15 +109,13 @@ namespace MyStop.views
                 // Exceptions are logged to AppCenter and shown to the user as a fixed message
                 // through the same "errorsaving" channel.
                 Microsoft.AppCenter.Crashes.Crashes.TrackError(e);
-                HttpResponseMessage response = new HttpResponseMessage();
-                response.ReasonPhrase = "Unable to save the notification settings.";
                 Device.BeginInvokeOnMainThread(() =>
                 {
                     if (hud != null)
                         hud.Dismiss();
 
                     //if error, send results to user
-                    MessagingCenter.Send<SetupPage, string>(new SetupPage(), "errorsaving", response.ReasonPhrase);
+                    MessagingCenter.Send<SetupPage, string>(new SetupPage(), "errorsaving", "Unable to save the notification settings.");
                 });
             }
         }

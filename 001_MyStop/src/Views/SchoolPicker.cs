@@ -121,8 +121,7 @@ namespace MyStop.views
 
 			var listView = new ListView();
 			listView.ItemsSource = App.Clients;
-			DataTemplate template = schoolDistCellDataTemplate;
-			listView.ItemTemplate = template;
+			listView.ItemTemplate = schoolDistCellDataTemplate;
 			listView.HasUnevenRows = true;
 
 			listView.ItemTapped += (sender, args) =>

@@ -94,8 +94,7 @@ namespace MyStop.views
             // The list binds to the user's notifications as they are when the page is built.
             // OnAppearing rebinds it after a refresh.
             list.ItemsSource = App.user.Notifications;
-            DataTemplate noitfDt = notifCellDataTemplate;
-            list.ItemTemplate = noitfDt;
+            list.ItemTemplate = notifCellDataTemplate;
             list.HasUnevenRows = true;
             count = App.user.Notifications.Count;
 
