@@ -41,7 +41,6 @@ namespace MyStop.Droid
             // The static instance is what the overlay, dialer and info services use; it is set
             // before Forms starts so those services can run during startup.
             instance = this;
-            instance = this;
 
 			Xamarin.Forms.Forms.Init(this, bundle);
             Xamarin.FormsMaps.Init(this, bundle);
@@ -69,7 +68,6 @@ namespace MyStop.Droid
 			// Text passed in the "notification" extra is shown in a dialog before the shared app
 			// loads.
 			string msg = this.Intent.GetStringExtra("notification");
-			msg = msg ?? null;
             if (!string.IsNullOrEmpty(msg))
             {
                 CreateAndShowDialog(msg, "My Stop");

@@ -11,8 +11,8 @@ namespace MyStop.Droid
     {
         public void SaveText(string fileName, string content)
         {
-            var cat = Android.OS.Environment.ExternalStorageDirectory.ToString();
-            var folder = System.IO.Path.Combine(cat, "MyStopMobile");
+            var externalStorage = Android.OS.Environment.ExternalStorageDirectory.ToString();
+            var folder = System.IO.Path.Combine(externalStorage, "MyStopMobile");
             if (!System.IO.Directory.Exists(folder))
             {
                 System.IO.Directory.CreateDirectory(folder);

@@ -30,8 +30,7 @@ namespace MyStop.Droid
                 return;
             // The extra is present only when the launch came from a tapped notification; a normal
             // launcher start gives null and takes the plain path.
-            var b = Intent.GetStringExtra("notification");
-            var data = b ?? null;
+            var data = Intent.GetStringExtra("notification");
             if (!string.IsNullOrEmpty(data))
             {
                 var intent = new Intent(this, typeof(MainActivity));

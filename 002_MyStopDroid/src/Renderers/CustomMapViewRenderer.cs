@@ -757,8 +757,7 @@ namespace MyStop.Droid.Renderers
 
             // The list is re-sorted by distance so the loop below visits the nearest lines first.
             // The original order is restored by Sequence before any summing.
-            var orderedMapLines = _routeData.MapLines.OrderBy(i => i.Distance).ToList();
-            _routeData.MapLines = orderedMapLines;
+            _routeData.MapLines = _routeData.MapLines.OrderBy(i => i.Distance).ToList();
 
             var closestRouteLineToVehicle = new MapLine();
 
@@ -817,8 +816,7 @@ namespace MyStop.Droid.Renderers
                 }
             }
 
-            var initialMapLineList = _routeData.MapLines.OrderBy(i => i.Sequence).ToList();
-            _routeData.MapLines = initialMapLineList;
+            _routeData.MapLines = _routeData.MapLines.OrderBy(i => i.Sequence).ToList();
 
             double distanceFromBusToStop = mapHelper.DistanceBetweenPoints(closestRouteLineToVehicle.ClosestPoint.Y, closestRouteLineToVehicle.ClosestPoint.X, _lastBusData.Latitude, _lastBusData.Longitude);
 
@@ -832,13 +830,11 @@ namespace MyStop.Droid.Renderers
                         _line1 = "";
                         if (!string.IsNullOrWhiteSpace(_routeData.OrigBusBeforeOverRide_Route) && _routeData.OrigBusBeforeOverRide_Route != App.CurrentApp.CurrentSelectedVehicleId)
                         {
-                            var text1 = "Bus " + App.CurrentApp.CurrentSelectedVehicleId + " (Sub for " + _routeData.OrigBusBeforeOverRide_Route + ") is not running scheduled route.";
-                            _line1 = text1;
+                            _line1 = "Bus " + App.CurrentApp.CurrentSelectedVehicleId + " (Sub for " + _routeData.OrigBusBeforeOverRide_Route + ") is not running scheduled route.";
                         }
                         else
                         {
-                            var text1 = "Bus " + App.CurrentApp.CurrentSelectedVehicleId + " is not running scheduled route.";
-                            _line1 = text1;
+                            _line1 = "Bus " + App.CurrentApp.CurrentSelectedVehicleId + " is not running scheduled route.";
                         }
                         CustomMapView.InfoTextLine1 = _line1;
                     }
@@ -1104,8 +1100,7 @@ namespace MyStop.Droid.Renderers
             // order keeps the Sequence-based logic consistent.
             if(_routeData.MapLines[0].Sequence != 1)
             {
-                var initialMapLineList = _routeData.MapLines.OrderBy(i => i.Sequence).ToList();
-                _routeData.MapLines = initialMapLineList;
+                _routeData.MapLines = _routeData.MapLines.OrderBy(i => i.Sequence).ToList();
             }
 
 
@@ -1137,8 +1132,7 @@ namespace MyStop.Droid.Renderers
 
             }
 
-            var orderedMapLines = _routeData.MapLines.OrderBy(i => i.Distance).ToList();
-            _routeData.MapLines = orderedMapLines;
+            _routeData.MapLines = _routeData.MapLines.OrderBy(i => i.Distance).ToList();
 
             var closestRouteLineToVehicle = new MapLine();
             bool foundCloseRouteLineInRange = false;
@@ -1222,8 +1216,7 @@ namespace MyStop.Droid.Renderers
 
                 }
 
-                var orderedMapLines1 = _routeData.MapLines.OrderBy(i => i.Distance).ToList();
-                _routeData.MapLines = orderedMapLines1;
+                _routeData.MapLines = _routeData.MapLines.OrderBy(i => i.Distance).ToList();
 
                 for (int x = 0; x < _routeData.MapLines.Count; x++)
                 {
@@ -1287,8 +1280,7 @@ namespace MyStop.Droid.Renderers
             }
 
             
-            var initialMapLineList2 = _routeData.MapLines.OrderBy(i => i.Sequence).ToList();
-            _routeData.MapLines = initialMapLineList2;
+            _routeData.MapLines = _routeData.MapLines.OrderBy(i => i.Sequence).ToList();
 
             // Without a confirmed forward match, the route is treated as not being run. The
             // message falls back to the scheduled times.
@@ -1300,13 +1292,11 @@ namespace MyStop.Droid.Renderers
                     _line1 = "";
                     if (!string.IsNullOrWhiteSpace(_routeData.OrigBusBeforeOverRide_Route) && _routeData.OrigBusBeforeOverRide_Route != App.CurrentApp.CurrentSelectedVehicleId)
                     {
-                        var text1 = "Bus " + App.CurrentApp.CurrentSelectedVehicleId + " (Sub for " + _routeData.OrigBusBeforeOverRide_Route + ") is not running scheduled route.";
-                        _line1 = text1;
+                        _line1 = "Bus " + App.CurrentApp.CurrentSelectedVehicleId + " (Sub for " + _routeData.OrigBusBeforeOverRide_Route + ") is not running scheduled route.";
                     }
                     else
                     {
-                        var text1 = "Bus " + App.CurrentApp.CurrentSelectedVehicleId + " is not running scheduled route.";
-                        _line1 = text1;
+                        _line1 = "Bus " + App.CurrentApp.CurrentSelectedVehicleId + " is not running scheduled route.";
                     }
                     CustomMapView.InfoTextLine1 = _line1;
                 }
@@ -2041,8 +2031,7 @@ namespace MyStop.Droid.Renderers
 
             int i = 0;
 
-            var orderedMapLines2 = _routeData.MapLines.OrderBy(line => line.Sequence).ToList();
-            _routeData.MapLines = orderedMapLines2;
+            _routeData.MapLines = _routeData.MapLines.OrderBy(line => line.Sequence).ToList();
 
             for (int x = 0; x < _routeData.MapLines.Count; x++)
             {
@@ -2090,8 +2079,7 @@ namespace MyStop.Droid.Renderers
 
             // The list is left in order of distance to the stop. The ETA methods re-sort it by
             // Sequence before summing.
-            var orderedMapLines3 = _routeData.MapLines.OrderBy(line => line.DistanceToStop).ToList();
-            _routeData.MapLines = orderedMapLines3;
+            _routeData.MapLines = _routeData.MapLines.OrderBy(line => line.DistanceToStop).ToList();
         }
 
 

@@ -96,9 +96,9 @@ namespace MyStop.Droid.Utilities
                 builder.SetSmallIcon(Resource.Drawable.white_buses);
                 builder.SetContentTitle(title);
                 builder.SetAutoCancel(true);
-                // 2 is the vibrate default flag, so the phone vibrates while the explicit sound
-                // below is played.
-                builder.SetDefaults(2);
+                // Only the vibrate default, so the phone vibrates while the explicit sound below
+                // is played.
+                builder.SetDefaults((int)NotificationDefaults.Vibrate);
                 builder.SetNumber(counter);
                 builder.SetSound(RingtoneManager.GetDefaultUri(RingtoneType.Notification));
                 builder.SetContentIntent(pendingIntent);
@@ -114,14 +114,12 @@ namespace MyStop.Droid.Utilities
             {
 
                 PushNotificationMessage message = new PushNotificationMessage();
-                var intentNot = new Intent(this, typeof(MainActivity));
-                var request = desc;
-                if (!string.IsNullOrEmpty(request))
+                if (!string.IsNullOrEmpty(desc))
                 {
                     NotificationManager notificationManager = NotificationManager.FromContext(this);
                     Intent intent = new Intent(this, typeof(SplashActivity));
                     intent.AddFlags(ActivityFlags.ClearTop);
-                    intent.PutExtra("notification", request);
+                    intent.PutExtra("notification", desc);
                     PendingIntent pendingIntent = PendingIntent.GetActivity(this, 0, intent, PendingIntentFlags.UpdateCurrent);
 
                     var channelId = this.PackageName;
