@@ -574,7 +574,7 @@ namespace MyStop.Helpers
                                     foreach (var e in
                                         pt.Exception.Flatten().InnerExceptions)
                                     {
-                                        if (e is WebException && ((WebException)e).Status ==
+                                        if (e is WebException webException && webException.Status ==
                                             WebExceptionStatus.ConnectFailure)
                                         {
                                             response.StatusCode = HttpStatusCode.NotFound;
@@ -1198,8 +1198,8 @@ namespace MyStop.Helpers
                             {
                                 foreach (var e in pt.Exception.Flatten().InnerExceptions)
                                 {
-                                    if (e is WebException &&
-                                        ((WebException)e).Status == WebExceptionStatus.ConnectFailure)
+                                    if (e is WebException webException &&
+                                        webException.Status == WebExceptionStatus.ConnectFailure)
                                     {
                                         response.StatusCode = HttpStatusCode.NotFound;
                                         response.ReasonPhrase = "Not Found";
